@@ -1,0 +1,2 @@
+namespace SelleLix.RevitPlugin.Qaqc{public static partial class QaqcChecks{
+}}
