@@ -11,6 +11,6 @@ namespace SelleLix.RevitPlugin
         public static long IdValue(this ElementId id) => id.Value;
 
         /// <summary>Build an id from its integer value.</summary>
-        public static ElementId ToElementId(long value) => new ElementId(value);
+        public static ElementId ToElementId(this long value) => new ElementId(value);
     }
 }

@@ -46,7 +46,7 @@ namespace SelleLix.RevitPlugin.Qaqc
                         Id = $"RVT-ME-14-{++n:D2}",
                         Title = $"Cooling tower model differs from schedule: modeled \"{name}\" vs scheduled EVAPCO AT-210-3H9",
                         Severity = "high", Location = "Cooling tower plant",
-                        Description = $"CT-1 is scheduled as EVAPCO AT-210-3H9 on the M-400 equipment schedule; the model carries \"{name}\" (element {ElementIdCompat.IdValue(e.Id)}{(string.IsNullOrWhiteSpace(sd(e)) ? "" : ", Mark " + sd(e))}) — a physically different unit. The modeled geometry, weight, and footprint belong to the wrong box.",
+                        Description = $"CT-1 is scheduled as EVAPCO AT-210-3H9 on the M-400 equipment schedule; the model carries \"{name}\" (element {ElementIdCompat.IdValue(e.Id)}{(string.IsNullOrWhiteSpace(MarkOf(e)) ? "" : ", Mark " + MarkOf(e))}) — a physically different unit. The modeled geometry, weight, and footprint belong to the wrong box.",
                         Elements = { Ref(e, "Cooling tower " + ElementIdCompat.IdValue(e.Id)) }
                     });
                 }
@@ -61,7 +61,7 @@ namespace SelleLix.RevitPlugin.Qaqc
             // or its mark does not start with "B-" and a digit; one failing test is enough.
             var junkBoilers = boilers.Where(b =>
                 !Regex.IsMatch(FamilyAndTypeName(b) ?? "", "aerco|bmk", RegexOptions.IgnoreCase)
-                || !Regex.IsMatch(sd(b), "^B-\\d", RegexOptions.IgnoreCase)).ToList();
+                || !Regex.IsMatch(MarkOf(b), "^B-\\d", RegexOptions.IgnoreCase)).ToList();
             if (junkBoilers.Count > 0)
             {
                 // Each distinct family/type is listed once with its count, e.g. three boilers of
@@ -71,7 +71,7 @@ namespace SelleLix.RevitPlugin.Qaqc
                     .Select(gp => $"\"{gp.Key}\" ×{gp.Count()}"));
                 // Only the first six distinct non-blank marks are quoted; when none are set the
                 // description falls back to a generic sentence about the marks.
-                var marks = string.Join(", ", junkBoilers.Select(sd)
+                var marks = string.Join(", ", junkBoilers.Select(MarkOf)
                     .Where(m => !string.IsNullOrWhiteSpace(m)).Distinct().Take(6));
                 result.Issues.Add(new QaqcIssueDto
                 {

@@ -265,7 +265,7 @@ public static partial class QaqcChecks
         r.ElapsedMs = sw.ElapsedMilliseconds;
         // The verdict is based on the number of failing systems. The "across … system(s)" and
         // "below minimum" figures both use that same count.
-        r.Summary = $"{Verdict(worstBySystem.Count, 0, geometryReadable: true)} — evaluated {evaluated} near-horizontal gravity segments (>600 mm, <45°) " +
+        r.Summary = $"{Verdict(worstBySystem.Count, 0, true)} — evaluated {evaluated} near-horizontal gravity segments (>600 mm, <45°) " +
                     $"across {worstBySystem.Count} system(s) with failures; {worstBySystem.Count} system(s) below minimum slope; " +
                     $"excluded {skipped} vertical/short (<600 mm) segment(s). Direction unverified where flow couldn't be resolved (never reported as backfall).";
         return r;

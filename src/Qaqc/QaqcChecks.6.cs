@@ -6,7 +6,6 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Mechanical;
 using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.DB.Plumbing;
-using SelleLix.RevitPlugin.Qaqc.Models;
 using SelleLix.RevitPlugin.Topology;
 
 namespace SelleLix.RevitPlugin.Qaqc
@@ -152,7 +151,7 @@ namespace SelleLix.RevitPlugin.Qaqc
                 var head = appliedTransitions.OrderByDescending(r => r.bigDia - r.smallDia).ToList();
                 // Diameters are multiplied by 12 for the label, so 0.3333 prints as Ø4" and 0.25
                 // as Ø3".
-                var bits = string.Join("; ", head.Take(20).Select(r => $"Ø{r.bigDia*12:F0}\"→Ø{r.smallDia*12:F0}\" at {ElementIdCompat.IdValue(r.down.Id)} ({sh(r.down)})"));
+                var bits = string.Join("; ", head.Take(20).Select(r => $"Ø{r.bigDia*12:F0}\"→Ø{r.smallDia*12:F0}\" at {ElementIdCompat.IdValue(r.down.Id)} ({RefLevelName(r.down)})"));
                 var issue = new QaqcIssueDto { Id = $"RVT-PL-02-{++idx:D2}", Title = $"{appliedTransitions.Count} gravity drainage transitions reduce diameter downstream",
                     Severity = "high", Location = "Gravity drainage (S/CD/SD)",
                     Description = $"{appliedTransitions.Count} gravity drainage transitions reduce diameter downstream — plumbing-code defect and clog risk. Transitions: {bits}{(head.Count > 20 ? $"; plus {head.Count - 20} more" : "")}. A few at trap arms may be legitimate — engineer to verify." };

@@ -4,7 +4,6 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Mechanical;
 using Autodesk.Revit.DB.Plumbing;
-using Autodesk.Revit.DB.Structure;
 using SelleLix.RevitPlugin.Topology;
 using System.Diagnostics;
 using System.Text.RegularExpressions;
@@ -245,7 +244,7 @@ public static partial class QaqcChecks
                 el, (el as MEPCurve)?.MEPSystem?.Name, levels,
                 $"served elevation span {span:F0} ft ({lo:F0}→{hi:F0} ft) > {PressureSpanMaxFt:F0} ft feasible at 0.433 psi/ft.",
                 $"Split the zone with a PRV/booster — no single setpoint holds 30–80 psi across {span:F0} ft.",
-                (lowEl, $"Lowest pipe {loId}")));
+                new[] { (lowEl, $"Lowest pipe {loId}") }));
         }
 
         w.Stop(); result.ElapsedMs = w.ElapsedMilliseconds;

@@ -166,7 +166,7 @@ namespace SelleLix.RevitPlugin.Qaqc
             }
 
             // horizontal runs long enough to require a cleanout
-            var needing = gravityPipes.Where(p => HasHoriz(p) && HorizLen(p) >= CleanoutSpacing(p)).ToList();
+            var needing = gravityPipes.Where(p => HasHoriz(p) && HorizLen(p) >= CleanoutSpanFor(p)).ToList();
 
             // This branch fires on element count alone. Cleanouts that exist but have no location
             // point avoid it, yet they are dropped from cOut later, so every needing run can still
@@ -197,7 +197,7 @@ namespace SelleLix.RevitPlugin.Qaqc
                 // A run with no location point counts as missing. Otherwise a cleanout anywhere
                 // within that pipe's own spacing interval satisfies it, measured straight-line and
                 // possibly on another run or level.
-                if (mid == null || !cOut.Any(cp => cp.DistanceTo(mid) <= CleanoutSpacing(p))) missing.Add(p);
+                if (mid == null || !cOut.Any(cp => cp.DistanceTo(mid) <= CleanoutSpanFor(p))) missing.Add(p);
             }
             if (missing.Count > 0)
                 result.Issues.Add(Grouped("RVT-PL-09", ref counter, "medium",
