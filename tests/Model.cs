@@ -2,6 +2,8 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Mechanical;
 using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.UI;
+using SelleLix.RevitPlugin.Bridge;
+using SelleLix.RevitPlugin.Navigation;
 
 namespace SelleLix.RevitPlugin.Tests
 {
@@ -37,7 +39,19 @@ namespace SelleLix.RevitPlugin.Tests
             return doc.Add(new FamilyInstance(symbol, at));
         }
 
-        /// <summary>Opens the document in a new UI application, with the view (if any) active.</summary>
-        public static UIDocument Open(this Document doc, View? view = null) => new UIApplication().OpenAndActivateDocument(doc, view);
+        /// <summary>The test run's one UI application, wired as App.OnStartup wires Revit's: the
+        /// navigator's bootstrap on ViewActivated (it subscribes once per process) and the bridge event.</summary>
+        public static readonly UIApplication Revit = Wire(new UIApplication());
+
+        private static UIApplication Wire(UIApplication app)
+        {
+            app.ViewActivated += RevitNavigator.OnViewActivated;
+            PluginState.BridgeHandler = new BridgeEventHandler();
+            PluginState.BridgeEvent = ExternalEvent.Create(PluginState.BridgeHandler);
+            return app;
+        }
+
+        /// <summary>Makes the document the active one, with the view (if any) active.</summary>
+        public static UIDocument Open(this Document doc, View? view = null) => Revit.OpenAndActivateDocument(doc, view);
     }
 }
