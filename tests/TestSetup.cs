@@ -18,6 +18,8 @@ namespace SelleLix.RevitPlugin.Tests
         {
             var home = Path.Combine(Path.GetTempPath(), "sellelix-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(home, "tmp"));
+            // ApplicationData is HOME/.config here, and GetFolderPath gives "" while it is missing.
+            Directory.CreateDirectory(Path.Combine(home, ".config"));
             Environment.SetEnvironmentVariable("HOME", home);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
             Environment.SetEnvironmentVariable("TMPDIR", Path.Combine(home, "tmp"));
