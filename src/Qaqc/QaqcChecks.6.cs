@@ -259,5 +259,58 @@ namespace SelleLix.RevitPlugin.Qaqc
                 $"Numbering gaps within a prefix (e.g. CW 181 → CW 183) are informational notes only, never failures.";
             return result;
         }
+
+        // ─────────────────────────────────────────────────────────────────────
+        // RVT-ME-01: duct-system hygiene model-wide (the duct twin of RVT-PL-03)
+        // Ducts/fittings/accessories/terminals on no system, default-named
+        // duct systems (Mechanical Supply Air 1, …) and empty duct systems.
+        // ─────────────────────────────────────────────────────────────────────
+
+        public static QaqcRunResult RunDuctSystemHygieneCheck(Document doc)
+        {
+            var sw = System.Diagnostics.Stopwatch.StartNew();
+            var result = new QaqcRunResult { CheckId = "RVT-ME-01" };
+            ResolveLevels(doc);
+            int idx = 0;
+            var meSystems = new FilteredElementCollector(doc).OfClass(typeof(MechanicalSystem)).Cast<MechanicalSystem>().ToList();
+            var empty = new List<Element>(); var defaults = new List<Element>();
+            foreach (var ms in meSystems)
+            {
+                int cnt = 0;
+                try { cnt = ms.Elements?.Size ?? 0; } catch { cnt = 0; }
+                // Empty beats default-named, so each system lands in one bucket at most.
+                if (cnt == 0) empty.Add(ms);
+                else if (RxDefaultDuctSys.IsMatch((ms.Name ?? "").Trim())) defaults.Add(ms);
+            }
+            // Orphaned elements: no valid duct system on the curve itself or on any connector.
+            var orphans = new List<Element>();
+            var classScope = new ElementMulticategoryFilter(new List<BuiltInCategory>{
+                    BuiltInCategory.OST_DuctCurves, BuiltInCategory.OST_FlexDuctCurves,
+                    BuiltInCategory.OST_DuctFitting, BuiltInCategory.OST_DuctAccessory,
+                    BuiltInCategory.OST_DuctTerminal });
+            foreach (var e in new FilteredElementCollector(doc).WherePasses(classScope).WhereElementIsNotElementType())
+            {
+                if (sw.ElapsedMilliseconds > 150000) break;
+                bool hasSys = e is MEPCurve mc && mc.MEPSystem != null && mc.MEPSystem.IsValidObject;
+                if (!hasSys)
+                    foreach (Connector cn in ConnectorsOf(e)) { try { if (cn.MEPSystem != null && cn.MEPSystem.IsValidObject) { hasSys = true; break; } } catch { } }
+                // As in RVT-PL-03, a family instance without an MEP model is not an orphan.
+                if (!hasSys && !(e is FamilyInstance fiFair && fiFair.MEPModel == null)) orphans.Add(e);
+            }
+            if (orphans.Count > 0)
+                result.Issues.Add(Grouped("RVT-ME-01", ref idx, "high", $"Elements not assigned to any duct system ({orphans.Count})",
+                    "Model-wide", "Ducts/fittings/accessories/terminals carry no duct system — connect each to its supply/return/exhaust system.", orphans));
+            if (defaults.Count > 0)
+                result.Issues.Add(Grouped("RVT-ME-01", ref idx, "medium", $"Duct systems with default auto-generated names ({defaults.Count})",
+                    "Model-wide", "Rename these auto-named duct systems to the project naming convention.", defaults));
+            if (empty.Count > 0)
+                result.Issues.Add(Grouped("RVT-ME-01", ref idx, "low", $"Empty duct systems ({empty.Count})",
+                    "Model-wide", "Duct systems with zero member elements — delete the unused systems.", empty));
+            sw.Stop(); result.ElapsedMs = sw.ElapsedMilliseconds;
+            int subs = (orphans.Count > 0 ? 1 : 0) + (defaults.Count > 0 ? 1 : 0);
+            result.Summary = $"{Verdict(subs, empty.Count > 0 ? 1 : 0, true)} — {meSystems.Count} duct systems: " +
+                $"{orphans.Count} unassigned element(s), {defaults.Count} default-named, {empty.Count} empty.";
+            return result;
+        }
     }
 }

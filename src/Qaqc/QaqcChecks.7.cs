@@ -14,7 +14,8 @@ namespace SelleLix.RevitPlugin.Qaqc;
 
 /// <summary>
 /// Plumbing QA/QC checks: RVT-PL-04 (pipe not terminated), RVT-PL-05 (vent termination),
-/// RVT-PL-06 (pressure zoning) and RVT-PL-07 (water hammer arrestors).
+/// RVT-PL-06 (pressure zoning) and RVT-PL-07 (water hammer arrestors); and RVT-ME-02, the duct
+/// twin of RVT-PL-04.
 /// </summary>
 public static partial class QaqcChecks
 {
@@ -128,6 +129,85 @@ public static partial class QaqcChecks
         return result;
     }
     private static string SafeConnKind(Connector c) { try { return c.Domain.ToString(); } catch { return "connector"; } }
+
+    // ================= RVT-ME-02 — duct connectivity (open ends, open equipment, islands with no fan/AHU) =================
+    public static QaqcRunResult RunDuctConnectivityCheck(Document doc)
+    {
+        var w = Stopwatch.StartNew();
+        var result = new QaqcRunResult { CheckId = "RVT-ME-02" };
+        ResolveLevels(doc);
+        var g = BuildMechGraph(doc);
+        int ord = 0;
+        if (!g.Ducts.Any()) { w.Stop(); result.ElapsedMs = w.ElapsedMilliseconds; result.Summary = "N/A — no ducts in model."; return result; }
+
+        // 1) Equipment with an unconnected duct connector (open pipe connectors are RVT-PL-04's).
+        var eqOpen = new List<Element>();
+        foreach (var e in new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_MechanicalEquipment).WhereElementIsNotElementType())
+            if (ConnectorsOf(e).Any(c => SafeConnKind(c) == nameof(Domain.DomainHvac) && !c.IsConnected)) eqOpen.Add(e);
+        if (eqOpen.Count > 0) result.Issues.Add(Grouped("RVT-ME-02", ref ord, "medium",
+            $"Mechanical equipment with open duct connector(s) ({eqOpen.Count})", "Model-wide", "Connect or justify each open equipment duct connector.", eqOpen));
+
+        // 2) Duct/fitting end connectors with no connection at all, grouped per system.
+        var uncBySys = new Dictionary<string, (int Ends, List<Element> Members)>();
+        int realOpen = 0;
+        var cats = new ElementMulticategoryFilter(new List<BuiltInCategory> { BuiltInCategory.OST_DuctCurves, BuiltInCategory.OST_FlexDuctCurves, BuiltInCategory.OST_DuctFitting });
+        foreach (var e in new FilteredElementCollector(doc).WherePasses(cats).WhereElementIsNotElementType())
+        {
+            if (w.ElapsedMilliseconds > 150_000) break;
+            int open = ConnectorsOf(e).Count(c => !c.IsConnected && c.ConnectorType == ConnectorType.End);
+            if (open == 0) continue;
+            realOpen += open;
+            var sysName = (e as MEPCurve)?.MEPSystem?.Name ?? "(no system)";
+            if (!uncBySys.TryGetValue(sysName, out var b)) b = (0, new List<Element>());
+            b.Members.Add(e);
+            uncBySys[sysName] = (b.Ends + open, b.Members);
+        }
+        foreach (var kv in uncBySys.OrderByDescending(k => k.Value.Ends))
+            result.Issues.Add(Grouped("RVT-ME-02", ref ord, "medium",
+                $"Open duct/fitting connectors on {kv.Key} ({kv.Value.Ends})",
+                kv.Key, $"{kv.Value.Ends} open end connector(s) on system {kv.Key} — cap, connect or justify.", kv.Value.Members));
+
+        // 3) Duct islands: walk the graph from each duct over duct-side nodes (pipes stop the walk);
+        //    an island with no fan/AHU among its equipment is reported, specialty exhaust as high.
+        var seen = new HashSet<long>();
+        var noFanBySys = new Dictionary<string, (bool Exhaust, int Islands, List<Element> Ducts)>();
+        int islands = 0;
+        foreach (var d in g.Ducts)
+        {
+            if (!seen.Add(d.Id)) continue;
+            islands++;
+            bool fan = false; var members = new List<Element>(); var q = new Queue<long>(); q.Enqueue(d.Id);
+            while (q.Count > 0)
+            {
+                long cur = q.Dequeue();
+                if (g.Elem.TryGetValue(cur, out var el))
+                {
+                    if (g.Node[cur].Kind == "equipment" && RxFanAhu.IsMatch(FamilyAndTypeName(el) ?? "")) fan = true;
+                    if (g.Node[cur].Kind == "duct" || g.Node[cur].Kind == "flex-duct") members.Add(el);
+                }
+                foreach (long n in g.Neighbors(cur))
+                    if (g.Node.TryGetValue(n, out var nn) && nn.Kind != "pipe" && nn.Kind != "flex-pipe" && seen.Add(n)) q.Enqueue(n);
+            }
+            if (fan) continue;
+            var sys = (g.Elem.TryGetValue(d.Id, out var de) ? de as MEPCurve : null)?.MEPSystem;
+            string key = sys?.Name ?? "(no system)";
+            bool exhaust = sys != null && RxExhaustType.IsMatch((doc.GetElement(sys.GetTypeId())?.Name ?? "") + " " + sys.Name);
+            if (!noFanBySys.TryGetValue(key, out var s)) s = (exhaust, 0, new List<Element>());
+            s.Ducts.AddRange(members);
+            noFanBySys[key] = (s.Exhaust || exhaust, s.Islands + 1, s.Ducts);
+        }
+        foreach (var kv in noFanBySys.OrderByDescending(k => k.Value.Ducts.Count))
+            result.Issues.Add(Grouped("RVT-ME-02", ref ord, kv.Value.Exhaust ? "high" : "medium",
+                $"Duct islands reaching no fan/AHU on {kv.Key} ({kv.Value.Islands})", kv.Key,
+                $"{kv.Value.Islands} connected duct network(s) on {kv.Key} reach no fan or air-handling unit — flow cannot propagate (see RVT-ME-09 coverage); connect them to their fan.",
+                kv.Value.Ducts));
+        w.Stop(); result.ElapsedMs = w.ElapsedMilliseconds;
+        // Islands with no fan fail; open equipment and each system with open ends add one warning apiece.
+        int fail = noFanBySys.Count, warn = (eqOpen.Count > 0 ? 1 : 0) + uncBySys.Count;
+        result.Summary = $"{Verdict(fail, warn, true)} — {islands} duct island(s), {noFanBySys.Values.Sum(v => v.Islands)} reaching no fan/AHU; " +
+            $"{eqOpen.Count} equipment with open duct connectors; {realOpen} open duct/fitting connector(s) across {uncBySys.Count} system(s).";
+        return result;
+    }
 
     // ================= RVT-PL-05 — vent network reaches the roof =================
     public static QaqcRunResult RunVentTerminationCheck(Document doc)

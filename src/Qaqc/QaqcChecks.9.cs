@@ -15,6 +15,8 @@ namespace SelleLix.RevitPlugin.Qaqc{public static partial class QaqcChecks{
         {
             switch (checkId)
             {
+                case "RVT-ME-01": return RunDuctSystemHygieneCheck(doc);
+                case "RVT-ME-02": return RunDuctConnectivityCheck(doc);
                 case "RVT-ME-03": return RunDuctDamperCheck(doc);
                 case "RVT-ME-04": return RunHydronicLoopCheck(doc);
                 case "RVT-ME-05": return RunCondensateDrainageCheck(doc);
