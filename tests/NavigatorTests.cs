@@ -12,15 +12,8 @@ namespace SelleLix.RevitPlugin.Tests
     public class NavigatorTests
     {
         // The navigator subscribes to Idling once per process, from the first ViewActivated it
-        // sees; so every test opens its document in this one application, wired as App.OnStartup.
-        private static readonly UIApplication Host = Wire();
-
-        private static UIApplication Wire()
-        {
-            var app = new UIApplication();
-            app.ViewActivated += RevitNavigator.OnViewActivated;
-            return app;
-        }
+        // sees; so every test opens its document in the one application, wired as App.OnStartup.
+        private static UIApplication Host => Revit;
 
         /// <summary>A floor plan with a duct, and a sheet with its title block.</summary>
         private static (Document doc, View plan, ViewSheet sheet, Element tb, Element duct) Build()
@@ -75,12 +68,10 @@ namespace SelleLix.RevitPlugin.Tests
             var uidoc = Host.OpenAndActivateDocument(doc, plan);
             RevitNavigator.ScheduleNavigation(new RevitNavigator.NavRequest { UniqueId = "gone", SurfaceMissingElementWarning = surface });
 
-            // The warning is a WPF message box, which cannot load here: the attempt to show it
-            // is what tells that it was asked for.
+            // The warning box is WPF, which cannot load here; the idle still ends cleanly.
             PluginLog.Clear();
-            var ex = Record.Exception(() => Idle(1));
-            Assert.Equal(surface, ex is FileNotFoundException);
-            Assert.Equal(surface, File.ReadAllText(PluginLog.LogPath).Contains("RevitNavigator.ShowWarning"));
+            Idle(1);
+            Assert.Equal(surface, File.ReadAllText(PluginLog.LogPath).Contains("warning_shown"));
             Assert.Empty(uidoc.Selection.GetElementIds());
         }
 

@@ -1015,18 +1015,27 @@ namespace SelleLix.RevitPlugin.Navigation
 
         private static void ShowWarning(string text)
         {
+            PluginLog.Write($"[Navigate] warning_shown text=\"{text}\"");
             try
             {
-                // BeginInvoke queues the box and returns at once, so the idle handler is not
-                // blocked by a modal dialog. If there is no WPF Application, nothing is shown.
-                System.Windows.Application.Current?.Dispatcher.BeginInvoke(new Action(() =>
-                {
-                    System.Windows.MessageBox.Show(text, "SelleLix",
-                        System.Windows.MessageBoxButton.OK,
-                        System.Windows.MessageBoxImage.Warning);
-                }));
+                ShowWarningBox(text);
             }
             catch { }
+        }
+
+        // The WPF part stands in its own method, so that where WPF cannot load the failure is
+        // caught in ShowWarning instead of escaping the idle handler.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static void ShowWarningBox(string text)
+        {
+            // BeginInvoke queues the box and returns at once, so the idle handler is not
+            // blocked by a modal dialog. If there is no WPF Application, nothing is shown.
+            System.Windows.Application.Current?.Dispatcher.BeginInvoke(new Action(() =>
+            {
+                System.Windows.MessageBox.Show(text, "SelleLix",
+                    System.Windows.MessageBoxButton.OK,
+                    System.Windows.MessageBoxImage.Warning);
+            }));
         }
     }
 }
