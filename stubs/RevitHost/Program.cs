@@ -29,7 +29,7 @@ object Create((string? Type, string Assembly, string ClassName) addin) =>
     Activator.CreateInstance(Assembly.LoadFrom(addin.Assembly).GetType(addin.ClassName, throwOnError: true)!)!;
 
 var uiApp = new UIApplication();
-var controlled = new UIControlledApplication(uiApp, "2024");
+var controlled = new UIControlledApplication(uiApp, "2025");
 var apps = new List<IExternalApplication>();
 foreach (var addin in addins.Where(a => a.Type == "Application"))
 {
