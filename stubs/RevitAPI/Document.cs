@@ -20,7 +20,6 @@ namespace Autodesk.Revit.DB
         public Guid CreationGUID { get; set; } = Guid.NewGuid();
         public Units Units { get; set; } = new Units(UnitTypeId.Feet);
         public IList<FailureMessage> Warnings { get; } = new List<FailureMessage>();
-        public bool IsModifiable => OpenTransaction != null;
         internal Transaction OpenTransaction { get; set; }
         internal IEnumerable<Element> Elements => _elements;
 
@@ -62,7 +61,6 @@ namespace Autodesk.Revit.DB
 
         public Transaction(Document document, string name) { _doc = document; Name = name; }
         public string Name { get; }
-        public TransactionStatus GetStatus() => _status;
 
         public TransactionStatus Start()
         {

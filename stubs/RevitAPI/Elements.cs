@@ -59,10 +59,9 @@ namespace Autodesk.Revit.DB
         private static readonly Dictionary<BuiltInCategory, Category> All =
             Names.ToDictionary(kv => kv.Key, kv => new Category(kv.Key, kv.Value));
 
-        private Category(BuiltInCategory bic, string name) { Id = new ElementId((long)bic); Name = name; BuiltInCategory = bic; }
+        private Category(BuiltInCategory bic, string name) { Id = new ElementId((long)bic); Name = name; }
         public ElementId Id { get; }
         public string Name { get; }
-        public BuiltInCategory BuiltInCategory { get; }
         public static Category Get(BuiltInCategory bic) => All.TryGetValue(bic, out var c) ? c : null;
         public static Category GetCategory(Document document, ElementId categoryId) => Get((BuiltInCategory)categoryId.Value);
     }
@@ -163,7 +162,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<Parameter> _items;
         internal ParameterSet(List<Parameter> items) { _items = items; }
-        public int Size => _items.Count;
         public IEnumerator GetEnumerator() => _items.GetEnumerator();
     }
 
@@ -356,7 +354,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<Element> _items = new List<Element>();
         public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
         public bool Insert(Element element) { if (_items.Contains(element)) return false; _items.Add(element); return true; }
         public IEnumerator GetEnumerator() => _items.GetEnumerator();
     }

@@ -20,7 +20,6 @@ namespace Autodesk.Revit.DB
         public static XYZ operator /(XYZ a, double k) => new XYZ(a.X / k, a.Y / k, a.Z / k);
         public double GetLength() => Math.Sqrt(X * X + Y * Y + Z * Z);
         public double DistanceTo(XYZ p) => (this - p).GetLength();
-        public double DotProduct(XYZ p) => X * p.X + Y * p.Y + Z * p.Z;
         public override string ToString() => $"({X:0.###}, {Y:0.###}, {Z:0.###})";
     }
 
@@ -41,16 +40,7 @@ namespace Autodesk.Revit.DB
         public static Transform Identity => new Transform();
         public static Transform CreateTranslation(XYZ v) => new Transform { Origin = v };
 
-        /// <summary>Rotation by an angle (radians) about the Z axis through a point.</summary>
-        public static Transform CreateRotationAtPoint(XYZ axis, double angle, XYZ point)
-        {
-            double c = Math.Cos(angle), s = Math.Sin(angle);
-            var t = new Transform { BasisX = new XYZ(c, s, 0), BasisY = new XYZ(-s, c, 0) };
-            t.Origin = point - t.OfVector(point);
-            return t;
-        }
-
-        public XYZ OfVector(XYZ v) => BasisX * v.X + BasisY * v.Y + BasisZ * v.Z;
+        private XYZ OfVector(XYZ v) => BasisX * v.X + BasisY * v.Y + BasisZ * v.Z;
         public XYZ OfPoint(XYZ p) => Origin + OfVector(p);
 
         /// <summary>The basis is orthonormal, so the inverse rotation is its transpose.</summary>

@@ -85,14 +85,13 @@ namespace Autodesk.Revit.DB
 
     public class ConnectorManager
     {
-        internal ConnectorManager(Element owner) { Owner = owner; Connectors = new ConnectorSet(new List<Connector>()); }
-        public Element Owner { get; }
+        internal ConnectorManager() { Connectors = new ConnectorSet(new List<Connector>()); }
         public ConnectorSet Connectors { get; }
     }
 
     public class MEPModel
     {
-        internal MEPModel(Element owner) { ConnectorManager = new ConnectorManager(owner); }
+        internal MEPModel(Element owner) { ConnectorManager = new ConnectorManager(); }
         public ConnectorManager ConnectorManager { get; }
     }
 
@@ -103,7 +102,7 @@ namespace Autodesk.Revit.DB
         {
             Category = Category.Get(category);
             Location = new LocationCurve(Line.CreateBound(start, end));
-            ConnectorManager = new ConnectorManager(this);
+            ConnectorManager = new ConnectorManager();
             ConnectorManager.Connectors.Add(new Connector(this, start, domain));
             ConnectorManager.Connectors.Add(new Connector(this, end, domain));
         }

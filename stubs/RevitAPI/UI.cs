@@ -135,8 +135,7 @@ namespace Autodesk.Revit.UI
             return args.OverriddenResult;
         }
 
-        internal void OnViewActivated(Document doc, View previous, View current) =>
-            ViewActivated?.Invoke(this, new ViewActivatedEventArgs(doc, previous, current));
+        internal void OnViewActivated(View current) => ViewActivated?.Invoke(this, new ViewActivatedEventArgs(current));
     }
 
     public class UIDocument
@@ -158,9 +157,8 @@ namespace Autodesk.Revit.UI
             {
                 if (value == null || value == _activeView) return;
                 if (_openViews.All(v => v.ViewId != value.Id)) _openViews.Add(new UIView(value));
-                var previous = _activeView;
                 _activeView = value;
-                _app.OnViewActivated(Document, previous, value);
+                _app.OnViewActivated(value);
             }
         }
 
@@ -228,7 +226,6 @@ namespace Autodesk.Revit.UI
         internal DockablePaneProviderData Data { get; }
         private bool _shown;
         public void Show() => _shown = true;
-        public void Hide() => _shown = false;
         public bool IsShown() => _shown;
     }
 
@@ -236,7 +233,6 @@ namespace Autodesk.Revit.UI
     public class UIControlledApplication
     {
         private readonly UIApplication _app;
-        private readonly List<RibbonPanel> _panels = new List<RibbonPanel>();
         private readonly HashSet<string> _tabs = new HashSet<string>();
 
         public UIControlledApplication(UIApplication app, string versionNumber)
@@ -261,12 +257,8 @@ namespace Autodesk.Revit.UI
         public RibbonPanel CreateRibbonPanel(string tabName, string panelName)
         {
             if (!_tabs.Contains(tabName)) throw new ArgumentException("No tab with this name exists.");
-            var panel = new RibbonPanel(panelName);
-            _panels.Add(panel);
-            return panel;
+            return new RibbonPanel(panelName);
         }
-
-        public List<RibbonPanel> GetRibbonPanels(string tabName) => _panels.ToList();
 
         /// <summary>Asks the provider for the pane's content and state at once, as Revit does.</summary>
         public void RegisterDockablePane(DockablePaneId id, string title, IDockablePaneProvider provider)
@@ -330,29 +322,23 @@ namespace Autodesk.Revit.UI
 
     public class PushButton : RibbonButton
     {
-        internal PushButton(PushButtonData d) : base(d.Name) { ClassName = d.ClassName; AssemblyName = d.AssemblyName; ToolTip = d.ToolTip; }
-        public string ClassName { get; }
-        public string AssemblyName { get; }
+        internal PushButton(PushButtonData d) : base(d.Name) { ToolTip = d.ToolTip; }
     }
 
     public class ComboBoxMember : RibbonItem
     {
-        internal ComboBoxMember(ComboBoxMemberData d) : base(d.Name) { ItemText = d.Text; }
-        public string ItemText { get; }
+        internal ComboBoxMember(ComboBoxMemberData d) : base(d.Name) { }
     }
 
     public class ComboBox : RibbonItem
     {
-        private readonly List<ComboBoxMember> _items = new List<ComboBoxMember>();
         private ComboBoxMember _current;
         internal ComboBox(string name) : base(name) { }
         public event EventHandler<ComboBoxCurrentChangedEventArgs> CurrentChanged;
-        public IList<ComboBoxMember> GetItems() => _items.ToList();
 
         public ComboBoxMember AddItem(ComboBoxMemberData memberData)
         {
             var m = new ComboBoxMember(memberData);
-            _items.Add(m);
             _current ??= m;
             return m;
         }
@@ -364,30 +350,25 @@ namespace Autodesk.Revit.UI
             set
             {
                 if (value == _current) return;
-                var old = _current;
                 _current = value;
-                CurrentChanged?.Invoke(this, new ComboBoxCurrentChangedEventArgs(old, value));
+                CurrentChanged?.Invoke(this, new ComboBoxCurrentChangedEventArgs(value));
             }
         }
     }
 
     public class RibbonPanel
     {
-        private readonly List<RibbonItem> _items = new List<RibbonItem>();
         internal RibbonPanel(string name) { Name = name; }
         public string Name { get; }
-        public IList<RibbonItem> GetItems() => _items.ToList();
 
         public RibbonItem AddItem(RibbonItemData itemData)
         {
-            RibbonItem item = itemData switch
+            return itemData switch
             {
                 PushButtonData p => new PushButton(p),
                 ComboBoxData c => new ComboBox(c.Name) { ToolTip = c.ToolTip },
                 _ => throw new ArgumentException("Unsupported ribbon item."),
             };
-            _items.Add(item);
-            return item;
         }
 
         public void AddSeparator() { }
@@ -413,9 +394,7 @@ namespace Autodesk.Revit.UI.Events
 
     public class ViewActivatedEventArgs : EventArgs
     {
-        internal ViewActivatedEventArgs(Document doc, View previous, View current) { Document = doc; PreviousActiveView = previous; CurrentActiveView = current; }
-        public Document Document { get; }
-        public View PreviousActiveView { get; }
+        internal ViewActivatedEventArgs(View current) { CurrentActiveView = current; }
         public View CurrentActiveView { get; }
     }
 
@@ -435,8 +414,7 @@ namespace Autodesk.Revit.UI.Events
 
     public class ComboBoxCurrentChangedEventArgs : EventArgs
     {
-        internal ComboBoxCurrentChangedEventArgs(ComboBoxMember oldValue, ComboBoxMember newValue) { OldValue = oldValue; NewValue = newValue; }
-        public ComboBoxMember OldValue { get; }
+        internal ComboBoxCurrentChangedEventArgs(ComboBoxMember newValue) { NewValue = newValue; }
         public ComboBoxMember NewValue { get; }
     }
 }

@@ -44,7 +44,6 @@ namespace Autodesk.Revit.DB
     public class Viewport : Element
     {
         public ElementId ViewId { get; set; } = ElementId.InvalidElementId;
-        public ElementId SheetId => OwnerViewId;
         public XYZ BoxCenter { get; set; } = XYZ.Zero;
         public Outline BoxOutline { get; set; }
         public XYZ GetBoxCenter() => BoxCenter;
