@@ -30,8 +30,7 @@ namespace SelleLix.RevitPlugin.Tests
             // Two pipes of one system, not joined: two islands.
             var p1 = doc.Pipe(P(0, 5, 9), P(8, 5, 9), cw);
             doc.Pipe(P(12, 5, 9), P(20, 5, 9), cw);
-            var app = new UIApplication();
-            app.OpenAndActivateDocument(doc, null);
+            doc.Open();
 
             // A stand-in for the default browser opener records the page it is given.
             var fakeBin = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "fake-bin")).FullName;
@@ -42,7 +41,7 @@ namespace SelleLix.RevitPlugin.Tests
             Environment.SetEnvironmentVariable("PATH", fakeBin);
             Console.SetOut(console);
             string message = "";
-            try { Assert.Equal(Result.Succeeded, new BuildNetworkGraphCommand().Execute(new ExternalCommandData(app), ref message, new ElementSet())); }
+            try { Assert.Equal(Result.Succeeded, new BuildNetworkGraphCommand().Execute(new ExternalCommandData(Revit), ref message, new ElementSet())); }
             finally { Environment.SetEnvironmentVariable("PATH", path); Console.SetOut(stdout); }
 
             var dir = Regex.Match(console.ToString(), "Folder: (.+)").Groups[1].Value.Trim();
