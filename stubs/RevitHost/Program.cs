@@ -28,6 +28,10 @@ var addins = Directory.GetFiles(AppContext.BaseDirectory, "*.addin")
 object Create((string? Type, string Assembly, string ClassName) addin) =>
     Activator.CreateInstance(Assembly.LoadFrom(addin.Assembly).GetType(addin.ClassName, throwOnError: true)!)!;
 
+// Windows always has the profile's AppData folder; here it may be missing, and then the add-in's
+// %APPDATA% paths would resolve beside the working folder.
+Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create);
+
 var uiApp = new UIApplication();
 var controlled = new UIControlledApplication(uiApp, "2025");
 var apps = new List<IExternalApplication>();
