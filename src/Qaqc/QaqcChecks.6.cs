@@ -215,29 +215,11 @@ namespace SelleLix.RevitPlugin.Qaqc
             }
             // Orphaned elements: pipes/flex pipes/fittings/accessories/fixtures without
             // a valid piping system on the curve itself or on any of its connectors.
-            var orphans = new List<Element>();
             var classScope = new ElementMulticategoryFilter(new List<BuiltInCategory>{
                     BuiltInCategory.OST_PipeCurves, BuiltInCategory.OST_FlexPipeCurves,
                     BuiltInCategory.OST_PipeFitting, BuiltInCategory.OST_PipeAccessory,
                     BuiltInCategory.OST_PlumbingFixtures });
-            foreach (var e in new FilteredElementCollector(doc).WherePasses(classScope).WhereElementIsNotElementType())
-            {
-                // This uses the same 150 s budget as the whole run. Past it, the orphan list holds
-                // only the elements scanned so far.
-                if (sw.ElapsedMilliseconds > 150000) break;
-                bool hasSys = false;
-                // A system on the curve itself is enough. Connectors are checked only when it has
-                // none.
-                if (e is MEPCurve mc && mc.MEPSystem != null && mc.MEPSystem.IsValidObject) hasSys = true;
-                if (!hasSys)
-                {
-                    // A connector that throws is skipped, and the scan moves on to the next
-                    // connector.
-                    foreach (Connector cn in ConnectorsOf(e)) { try { if (cn.MEPSystem != null && cn.MEPSystem.IsValidObject) { hasSys = true; break; } } catch { } }
-                }
-                // A family instance without an MEP model is not counted as an orphan.
-                if (!hasSys && !(e is FamilyInstance fiFair && fiFair.MEPModel == null)) orphans.Add(e);
-            }
+            var orphans = Unassigned(doc, sw, classScope);
             if (orphans.Count > 0)
                 result.Issues.Add(Grouped("RVT-PL-03", ref idx, "high", $"Elements not assigned to any piping system ({orphans.Count})",
                     "Model-wide", "Pipes/fittings/accessories/fixtures carry no piping system — assign each to the correct convention-named system.", orphans));
@@ -283,20 +265,11 @@ namespace SelleLix.RevitPlugin.Qaqc
                 else if (RxDefaultDuctSys.IsMatch((ms.Name ?? "").Trim())) defaults.Add(ms);
             }
             // Orphaned elements: no valid duct system on the curve itself or on any connector.
-            var orphans = new List<Element>();
             var classScope = new ElementMulticategoryFilter(new List<BuiltInCategory>{
                     BuiltInCategory.OST_DuctCurves, BuiltInCategory.OST_FlexDuctCurves,
                     BuiltInCategory.OST_DuctFitting, BuiltInCategory.OST_DuctAccessory,
                     BuiltInCategory.OST_DuctTerminal });
-            foreach (var e in new FilteredElementCollector(doc).WherePasses(classScope).WhereElementIsNotElementType())
-            {
-                if (sw.ElapsedMilliseconds > 150000) break;
-                bool hasSys = e is MEPCurve mc && mc.MEPSystem != null && mc.MEPSystem.IsValidObject;
-                if (!hasSys)
-                    foreach (Connector cn in ConnectorsOf(e)) { try { if (cn.MEPSystem != null && cn.MEPSystem.IsValidObject) { hasSys = true; break; } } catch { } }
-                // As in RVT-PL-03, a family instance without an MEP model is not an orphan.
-                if (!hasSys && !(e is FamilyInstance fiFair && fiFair.MEPModel == null)) orphans.Add(e);
-            }
+            var orphans = Unassigned(doc, sw, classScope);
             if (orphans.Count > 0)
                 result.Issues.Add(Grouped("RVT-ME-01", ref idx, "high", $"Elements not assigned to any duct system ({orphans.Count})",
                     "Model-wide", "Ducts/fittings/accessories/terminals carry no duct system — connect each to its supply/return/exhaust system.", orphans));
@@ -311,6 +284,32 @@ namespace SelleLix.RevitPlugin.Qaqc
             result.Summary = $"{Verdict(subs, empty.Count > 0 ? 1 : 0, true)} — {meSystems.Count} duct systems: " +
                 $"{orphans.Count} unassigned element(s), {defaults.Count} default-named, {empty.Count} empty.";
             return result;
+        }
+
+        // Elements of the scope with no valid system on the curve itself or on any of its
+        // connectors (RVT-PL-03, RVT-ME-01).
+        private static List<Element> Unassigned(Document doc, System.Diagnostics.Stopwatch sw, ElementMulticategoryFilter classScope)
+        {
+            var orphans = new List<Element>();
+            foreach (var e in new FilteredElementCollector(doc).WherePasses(classScope).WhereElementIsNotElementType())
+            {
+                // This uses the same 150 s budget as the whole run. Past it, the orphan list holds
+                // only the elements scanned so far.
+                if (sw.ElapsedMilliseconds > 150000) break;
+                bool hasSys = false;
+                // A system on the curve itself is enough. Connectors are checked only when it has
+                // none.
+                if (e is MEPCurve mc && mc.MEPSystem != null && mc.MEPSystem.IsValidObject) hasSys = true;
+                if (!hasSys)
+                {
+                    // A connector that throws is skipped, and the scan moves on to the next
+                    // connector.
+                    foreach (Connector cn in ConnectorsOf(e)) { try { if (cn.MEPSystem != null && cn.MEPSystem.IsValidObject) { hasSys = true; break; } } catch { } }
+                }
+                // A family instance without an MEP model is not counted as an orphan.
+                if (!hasSys && !(e is FamilyInstance fiFair && fiFair.MEPModel == null)) orphans.Add(e);
+            }
+            return orphans;
         }
     }
 }
