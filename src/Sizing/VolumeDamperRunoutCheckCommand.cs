@@ -422,11 +422,11 @@ namespace SelleLix.RevitPlugin.Sizing
                     var rec = new VavConnectorRecord { VavId = vav.Id.IdValue() };
 
                     // If reading a connector property throws, it falls back to non-HVAC or
-                    // Undefined direction. The later filter then drops that connector instead of
-                    // aborting the run.
+                    // Bidirectional direction, neither inlet nor outlet. The later filter then drops
+                    // that connector instead of aborting the run.
                     try { rec.IsHvac = conn.Domain == Domain.DomainHvac; } catch { rec.IsHvac = false; }
 
-                    try { rec.Direction = conn.Direction; } catch { rec.Direction = FlowDirectionType.Undefined; }
+                    try { rec.Direction = conn.Direction; } catch { rec.Direction = FlowDirectionType.Bidirectional; }
 
                     try
                     {

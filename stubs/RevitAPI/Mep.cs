@@ -12,8 +12,7 @@ namespace Autodesk.Revit.DB
 {
     public enum Domain { DomainUndefined, DomainHvac, DomainPiping, DomainElectrical, DomainCableTrayConduit }
     public enum ConnectorType { Invalid, End, Curve, Physical }
-    /// <summary>Undefined is not in Revit's own enum; the add-in names it, so the stand-in holds it.</summary>
-    public enum FlowDirectionType { Bidirectional, In, Out, Undefined }
+    public enum FlowDirectionType { Bidirectional, In, Out }
     public enum ConnectorProfileType { Invalid, Round, Rectangular, Oval }
 
     public class Connector
