@@ -291,7 +291,7 @@ namespace SelleLix.RevitPlugin
                                 {
                                     ["from_element_id"] = elemId.ToString(),
                                     ["to_element_id"] = otherId.ToString(),
-                                    ["flow_direction"] = conn.Direction.ToString(),
+                                    ["flow_direction"] = GetFlowDirection(conn),
                                     // The system type is asked of the connector itself.
                                     ["system_type"] = GetSystemType(conn)
                                 };
@@ -342,12 +342,13 @@ namespace SelleLix.RevitPlugin
                     var sectionData = tableData.GetSectionData(SectionType.Body);
                     if (sectionData == null) continue;
 
-                    // Extract column headers
+                    // Extract column headers; hidden fields have no column in the table
                     int fieldCount = definition.GetFieldCount();
                     for (int i = 0; i < fieldCount; i++)
                     {
                         try
                         {
+                            if (definition.GetField(i).IsHidden) continue;
                             headers.Add(definition.GetField(i).GetName());
                         }
                         catch
@@ -771,7 +772,7 @@ namespace SelleLix.RevitPlugin
                     var info = new Dictionary<string, object>
                     {
                         ["domain"] = conn.Domain.ToString(),
-                        ["flow_direction"] = conn.Direction.ToString(),
+                        ["flow_direction"] = GetFlowDirection(conn),
                         ["system_type"] = GetSystemType(conn)
                     };
 
@@ -837,6 +838,14 @@ namespace SelleLix.RevitPlugin
             // succeed.
             try { return connector.DuctSystemType.ToString(); } catch { }
             try { return connector.PipeSystemType.ToString(); } catch { }
+            return "Unknown";
+        }
+
+        private string GetFlowDirection(Connector connector)
+        {
+            // Only duct and pipe connectors have a flow direction; reading it on any other
+            // connector (electrical, say) throws.
+            try { return connector.Direction.ToString(); } catch { }
             return "Unknown";
         }
 

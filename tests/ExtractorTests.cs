@@ -31,21 +31,24 @@ namespace SelleLix.RevitPlugin.Tests
             duct.End(1).ConnectTo(inlet);
             doc.Add(new FamilySymbol { Name = "Unused", Category = Category.Get(BuiltInCategory.OST_DuctTerminal) });
             doc.Add(new Level { Name = "L1" });
-            doc.Add(new ViewSchedule { Name = "Air Terminals", Definition = new ScheduleDefinition { Fields = { new ScheduleField("Type") } }, Rows = { new[] { "600x600" } } });
+            doc.Instance(BuiltInCategory.OST_ElectricalEquipment, "Panelboard", "225A", P(0, 5)).AddConnector(P(0, 5), Domain.DomainElectrical);
+            doc.Add(new ViewSchedule { Name = "Air Terminals", Definition = new ScheduleDefinition { Fields = { new ScheduleField("Mark") { IsHidden = true }, new ScheduleField("Type") } }, Rows = { new[] { "600x600" } } });
 
             var all = new LocalElementExtractor(doc).ExtractAll();
 
             var elements = (List<Dictionary<string, object>>)all["elements"];
-            Assert.Equal(new[] { "DuctCurves", "DuctTerminal", "Levels", "Walls" }, elements.Select(e => (string)e["category"]));
-            Assert.Equal(wall.Id.Value, elements[3]["id"]);
+            Assert.Equal(new[] { "DuctCurves", "DuctTerminal", "ElectricalEquipment", "Levels", "Walls" }, elements.Select(e => (string)e["category"]));
+            Assert.Equal(wall.Id.Value, elements[4]["id"]);
             var terminal = (List<Dictionary<string, object>>)elements[1]["connectors"];
             Assert.Equal(("In", duct.Id.Value), (terminal[0]["flow_direction"], terminal[0]["connected_element_id"]));
+            var power = Assert.Single((List<Dictionary<string, object>>)elements[2]["connectors"]);
+            Assert.Equal("DomainElectrical", power["domain"]);
 
             var edge = Assert.Single((List<Dictionary<string, object>>)all["connections"]);
             Assert.Equal((duct.Id.ToString(), diffuser.Id.ToString(), "SupplyAir"), (edge["from_element_id"], edge["to_element_id"], edge["system_type"]));
 
-            var type = Assert.Single((List<Dictionary<string, object>>)all["types"]);
-            Assert.Equal(("600x600", "Diffuser"), (type["name"], type["family"]));
+            var types = (List<Dictionary<string, object>>)all["types"];
+            Assert.Equal(new[] { "600x600 Diffuser", "225A Panelboard" }, types.Select(t => $"{t["name"]} {t["family"]}"));
 
             var error = Assert.Single((List<Dictionary<string, object>>)all["extraction_errors"]);
             Assert.Equal(("element:OST_Walls", broken.Id.Value), (error["stage"], error["element_id"]));

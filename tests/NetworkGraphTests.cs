@@ -68,7 +68,8 @@ namespace SelleLix.RevitPlugin.Tests
             Assert.Equal(new[] { 0.0, 0, 10 }, duct["a"]!.ToObject<double[]>());
             Assert.Equal(new[] { 10.0, 0, 10 }, duct["b"]!.ToObject<double[]>());
             Assert.Equal((sa.Id.ToString(), false), ((string)duct["sysId"]!, (bool)duct["orph"]!));
-            Assert.True((bool)lines.Single(l => (string)l["id"]! == p1.Id.ToString())["orph"]!);
+            var pipe = lines.Single(l => (string)l["id"]! == p1.Id.ToString());
+            Assert.Equal((true, "Ø4.0\""), ((bool)pipe["orph"]!, (string)pipe["size"]!));
             Assert.Equal(new[] { 20.0, 0, 10 }, data["points"]!.Single()["p"]!.ToObject<double[]>());
         }
     }

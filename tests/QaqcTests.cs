@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
+using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.DB.Mechanical;
 using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.UI;
@@ -149,6 +150,7 @@ namespace SelleLix.RevitPlugin.Tests
             var ld = LinkWithWall(doc, "");
             ld.Instance(BuiltInCategory.OST_PlumbingFixtures, "Lavatory", "L-1", P(-90, 0, 0));
             doc.Pipe(P(0, 0, 0), P(9.5, 0, 0), doc.Sys<PipingSystem>("CW 1"));
+            Equip(doc, Mech, "AHU", "AHU-1", P(50, 50), doc.Sys<MechanicalSystem>("SA 1"));   // an open duct connector is not plumbing's
             var r = Run(doc, "RVT-PL-04");
             Assert.StartsWith("PARTIAL", r.Summary);
             Assert.Equal(new[] { "Open pipe/fitting connectors on CW 1 (1)", "Stub-to-linked-fixture open connectors — expected (1)" },
@@ -175,6 +177,27 @@ namespace SelleLix.RevitPlugin.Tests
             r = Run(doc, "RVT-ME-09");
             Assert.StartsWith("FAIL — 2/5", r.Summary);
             Assert.Equal("high", r.Issues[0].Severity);
+
+            // A 16" round main at 1074 fpm is under the main limit.
+            var round = new Duct(P(0, 25), P(10, 25)) { MEPSystem = sa };
+            round.SetParameter("Diameter", 16.0 / 12);
+            round.SetParameter("Flow", 25.0);
+            doc.Add(round);
+            Assert.Contains("; 1 exceedance(s)", Run(doc, "RVT-ME-09").Summary);
+        }
+
+        [Theory]
+        [InlineData(false, 1)]
+        [InlineData(true, 0)]
+        public void OnlyAConduitBesideAPanelIsExemptAsItsOwnFeeder(bool conduit, int issues)
+        {
+            var doc = new Document("H");
+            var panel = Equip(doc, BuiltInCategory.OST_ElectricalEquipment, "Panelboard", "225A", P(50, 49.5, 0));
+            panel.BoundingBox = new BoundingBoxXYZ(P(49, 49, 0), P(51, 50, 6));
+            // Within 150 mm of the panel's face and inside its working clearance.
+            MEPCurve run = conduit ? doc.Add(new Conduit(P(45, 50.25, 5), P(55, 50.25, 5))) : doc.Duct(P(45, 50.25, 5), P(55, 50.25, 5));
+            run.BoundingBox = new BoundingBoxXYZ(P(45, 50.1, 4.5), P(55, 50.4, 5.5));
+            Assert.Equal(issues, Run(doc, "RVT-ME-13").Issues.Count);
         }
 
         [Fact]

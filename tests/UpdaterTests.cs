@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading.Tasks;
 using SelleLix.RevitPlugin.Updater;
 using Xunit;
@@ -52,6 +54,28 @@ namespace SelleLix.RevitPlugin.Tests
             File.Delete(PendingDll);
             Assert.False(await AutoUpdater.CheckAndDownloadAsync(auth));
             Assert.False(AutoUpdater.HasPendingUpdate);
+        }
+
+        [Fact]
+        public async Task TheApiKeyIsNotSentToADownloadOnAnotherHost()
+        {
+            var free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            var url = $"http://127.0.0.1:{((IPEndPoint)free.LocalEndpoint).Port}/";
+            free.Stop();
+            using var other = new HttpListener { Prefixes = { url } };
+            other.Start();
+            var served = Task.Run(async () =>
+            {
+                var ctx = await other.GetContextAsync();
+                var dll = File.ReadAllBytes(AddinDll);
+                await ctx.Response.OutputStream.WriteAsync(dll);
+                ctx.Response.Close();
+                return ctx.Request.Headers["X-API-Key"];
+            });
+
+            Assert.True(await AutoUpdater.CheckAndDownloadAsync(Backend("2.0.0", url + "SelleLix.RevitPlugin.dll")));
+            Assert.Null(await served);
         }
 
         [Fact]

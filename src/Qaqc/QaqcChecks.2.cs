@@ -85,8 +85,8 @@ namespace SelleLix.RevitPlugin.Qaqc
                     thin.Add(d);
             }
 
-            double supplyPct = totalSupply > 0 ? CleanoutSpanFt * (totalSupply - unsupply.Count) / totalSupply : CleanoutSpanFt;
-            double oaPct = totalOa > 0 ? CleanoutSpanFt * (totalOa - unoa.Count) / totalOa : CleanoutSpanFt;
+            double supplyPct = totalSupply > 0 ? 100.0 * (totalSupply - unsupply.Count) / totalSupply : 100.0;
+            double oaPct = totalOa > 0 ? 100.0 * (totalOa - unoa.Count) / totalOa : 100.0;
             // Uninsulated runs give one medium issue per scope. Thin runs from both scopes share
             // one low issue, so a duct appears in at most one issue.
             if (unsupply.Count > 0)

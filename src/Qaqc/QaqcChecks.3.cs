@@ -15,7 +15,7 @@ public static partial class QaqcChecks
     /// its base up to 78 in), and a dedicated space over its footprint up to 6 ft
     /// above its top. Ducts, pipes, mechanical equipment, conduits, cable trays and
     /// their fittings whose bounding boxes cross either box are reported, except
-    /// those within 150 mm of the equipment itself (its own feeders). Pipes that
+    /// conduits within 150 mm of the equipment itself (its own feeders). Pipes that
     /// pass through electrical rooms of linked models are reported as well.</summary>
     public static QaqcRunResult RunElectricalClearanceCheck(Document doc)
     {
@@ -67,6 +67,7 @@ public static partial class QaqcChecks
             BuiltInCategory.OST_Conduit,
             BuiltInCategory.OST_ConduitFitting,
             BuiltInCategory.OST_CableTray,
+            BuiltInCategory.OST_CableTrayFitting,
         };
         var mepf = new ElementMulticategoryFilter(catIds);
         var mepBoxes = new List<(Element e, double[] bb, bool isFeeder)>();
@@ -153,10 +154,10 @@ public static partial class QaqcChecks
                 if (ElementIdCompat.IdValue(fTuple.e.Id) == ElementIdCompat.IdValue(eq.Id)) continue;
                 var foreignBox = fTuple.bb;
                 var sOverlap = overlap(foreignBox, padded);
-                // This exemption is checked before either zone, so anything within 150 mm of the
+                // This exemption is checked before either zone, so a conduit within 150 mm of the
                 // equipment box is never reported, even if it also crosses the working or
-                // dedicated zone. It applies to every category, not just conduits.
-                if (sOverlap > 0) continue;     // touches the equipment itself — its own feeder
+                // dedicated zone. Other categories there are still tested against both zones.
+                if (sOverlap > 0 && fTuple.isFeeder) continue;     // touches the equipment itself — its own feeder
                 var iOverlap = overlap(foreignBox, baseBox);
                 var wOverlap = overlap(foreignBox, zone);
                 if (iOverlap <= 0 && wOverlap <= 0) continue;
@@ -244,6 +245,7 @@ public static partial class QaqcChecks
 
         var hitItems = new List<Element>();
         var pipeIds = new HashSet<long>();
+        int roomsHit = 0;
         if (elecRooms.Count > 0)
         {
             var pipes = new FilteredElementCollector(doc)
@@ -253,6 +255,7 @@ public static partial class QaqcChecks
             {
                 if (sw.ElapsedMilliseconds > 150000) break;
                 var mm = bb.Min; var xm = bb.Max;
+                int before = hitItems.Count;
                 foreach (var pipe in pipes)
                 {
                     // A pipe already found in one room is not tested again, so each pipe appears
@@ -284,6 +287,7 @@ public static partial class QaqcChecks
                     hitItems.Add(pipe);
                     if (hitItems.Count >= 300) break;
                 }
+                if (hitItems.Count > before) roomsHit++;
                 // The 300-pipe cap stops the room loop as well as the pipe loop.
                 if (hitItems.Count >= 300) break;
             }
@@ -292,7 +296,7 @@ public static partial class QaqcChecks
             result.Issues.Add(Grouped("RVT-ME-13", ref issueSeq, "medium",
                 $"Piping routed through electrical rooms ({hitItems.Count})",
                 "Model-wide",
-                $"Pipe(s) pass through {elecRooms.Count} electrical/switchgear/meter/transformer room(s) in the linked arch model — a coordination red flag; reroute.",
+                $"Pipe(s) pass through {roomsHit} electrical/switchgear/meter/transformer room(s) in the linked arch model — a coordination red flag; reroute.",
                 hitItems));
 
         sw.Stop();
@@ -301,7 +305,7 @@ public static partial class QaqcChecks
         // excludes panels already counted for working clearance.
         int affected = wcByPanel.Keys.Union(dedByPanel.Keys).Count();
         result.Summary = Verdict(hits + hitItems.Count, 0, true) + $" — {affected} of {equip.Count} electrical units affected: {wcByPanel.Count} with working-clearance intrusions (NEC 110.26(A), lead severity), "
-            + $"{dedByPanel.Count(k => !wcByPanel.ContainsKey(k.Key))} dedicated-space review item(s) (110.26(E)); {hitItems.Count} pipe(s) through {elecRooms.Count} electrical room(s). "
+            + $"{dedByPanel.Count(k => !wcByPanel.ContainsKey(k.Key))} dedicated-space review item(s) (110.26(E)); {hitItems.Count} pipe(s) through {roomsHit} electrical room(s). "
             + "Zones are AABB approximations from equipment bbox + facing; own-feeder exemption active (150 mm); sprinklers not treated as intrusions.";
 
         return result;

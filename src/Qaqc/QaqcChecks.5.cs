@@ -255,7 +255,7 @@ public static partial class QaqcChecks
             r.Issues.Add(Grouped("RVT-PL-01", ref n, "high",
                 $"Gravity slope below minimum on {kv.Key} ({sysOutliers.Count} segment(s))", kv.Key,
                 $"{sysOutliers.Count} near-horizontal segment(s) on system {kv.Key} fall below the required minimum slope " +
-                $"(worst {worst * CleanoutSpanFt:F2}%, required ≥ {sysReqMin * CleanoutSpanFt:F0}%). " +
+                $"(worst {worst * 100:F2}%, required ≥ {sysReqMin * 100:F0}%). " +
                 $"Classified below-minimum (direction unverified — " +
                 $"connector/slope/topology did not resolve flow direction; NOT treated as backfall).",
                 sysOutliers.Select(x => x.Item1).ToList()));

@@ -58,13 +58,13 @@ public static partial class QaqcChecks
             $"Drains not connected to a gravity system ({ungravDrain.Count})", "Model-wide",
             "Every drain must tie into a sanitary/condensate/storm (S/CD/SD) gravity system.", ungravDrain));
 
-        // 2) Equipment with an unconnected connector.
+        // 2) Equipment with an unconnected piping connector.
         var eqOpen = new List<Element>();
         foreach (var e in new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_MechanicalEquipment).WhereElementIsNotElementType())
         {
             bool open = false;
             foreach (var c in ConnectorsOf(e))
-                try { if (!c.IsConnected) { open = true; break; } } catch { }
+                try { if (SafeConnKind(c) == nameof(Domain.DomainPiping) && !c.IsConnected) { open = true; break; } } catch { }
             if (open) eqOpen.Add(e);
         }
         if (eqOpen.Count > 0) result.Issues.Add(Grouped("RVT-PL-04", ref ord, "medium",

@@ -49,9 +49,10 @@ public static partial class QaqcChecks
             double velFpm = (flowCfs / area) * 60.0;
             var wd = duct.get_Parameter(BuiltInParameter.RBS_CURVE_WIDTH_PARAM)?.AsDouble() ?? 0;
             var hd = duct.get_Parameter(BuiltInParameter.RBS_CURVE_HEIGHT_PARAM)?.AsDouble() ?? 0;
-            // A missing width or height reads as 0. A round duct, with no width/height parameter,
-            // therefore falls to the branch limit unless the larger side is at least 14 in.
-            double limit = Math.Max(wd, hd) >= PIn(14.0) ? VelMainFpm : VelBranchFpm;  // main vs branch by size proxy
+            var dd = duct.get_Parameter(BuiltInParameter.RBS_CURVE_DIAMETER_PARAM)?.AsDouble() ?? 0;
+            // A missing width, height or diameter reads as 0, so a round duct is sized by its
+            // diameter and a rectangular one by its larger side; 14 in or more is a main.
+            double limit = Math.Max(dd, Math.Max(wd, hd)) >= PIn(14.0) ? VelMainFpm : VelBranchFpm;  // main vs branch by size proxy
             if (velFpm <= limit) continue;
             exceed++;
             string sys = DuctClassName(duct);
@@ -76,7 +77,7 @@ public static partial class QaqcChecks
         {
             Id = $"RVT-ME-09-{++n:D2}",
             Title = $"Only {calcPct:F0}% of rigid ducts carry computable flow ({calced}/{ducts.Count})",
-            Severity = calcPct < CleanoutSpanSmallFt ? "high" : "medium",
+            Severity = calcPct < 50 ? "high" : "medium",
             Location = "Model-wide",
             Description = $"Velocity is computable only on the {calced} ducts with nonzero Flow; the other {ducts.Count - calced} zero-flow ducts mean flow isn't propagating (broken connectivity or terminals without flow values). Cross-reference RVT-ME-02 — fix connectivity before trusting velocity coverage."
         });
@@ -98,7 +99,7 @@ public static partial class QaqcChecks
                 $"{kvp.Value.BadSegs} segment(s) on {kvp.Key} exceed the velocity limit (main ≤{VelMainFpm:F0}, branch ≤{VelBranchFpm:F0} fpm) — upsize or reduce flow.", kvp.Value.Worst));
 
         sw.Stop(); result.ElapsedMs = sw.ElapsedMilliseconds;
-        result.Summary = $"{Verdict(calcPct < CleanoutSpanSmallFt ? 1 : 0, perSys.Count, true)} — {calced}/{ducts.Count} rigid ducts carry flow ({calcPct:F0}%); {exceed} exceedance(s) across {perSys.Count} system(s) (evaluated {evaluated}). Flow-coverage gap is the primary finding; flex ducts + <600 mm segments excluded; main/branch split by size proxy (≥14\").";
+        result.Summary = $"{Verdict(calcPct < 50 ? 1 : 0, perSys.Count, true)} — {calced}/{ducts.Count} rigid ducts carry flow ({calcPct:F0}%); {exceed} exceedance(s) across {perSys.Count} system(s) (evaluated {evaluated}). Flow-coverage gap is the primary finding; flex ducts + <600 mm segments excluded; main/branch split by size proxy (≥14\").";
         return result;
     }
 

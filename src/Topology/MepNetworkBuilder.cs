@@ -369,7 +369,9 @@ namespace SelleLix.RevitPlugin.Topology
 
         private static string DescribeMepCurveSize(MEPCurve mc)
         {
-            double dia = mc.get_Parameter(BuiltInParameter.RBS_CURVE_DIAMETER_PARAM)?.AsDouble() ?? 0.0;
+            // A duct's diameter, else a pipe's.
+            double dia = (mc.get_Parameter(BuiltInParameter.RBS_CURVE_DIAMETER_PARAM)
+                ?? mc.get_Parameter(BuiltInParameter.RBS_PIPE_DIAMETER_PARAM))?.AsDouble() ?? 0.0;
             // Diameter takes priority over height and width. Feet are turned into inches at ×12,
             // so 0.5 ft gives "Ø6.0\"".
             if (dia > 0) return $"Ø{(dia * 12.0):F1}\"";

@@ -269,10 +269,12 @@ namespace SelleLix.RevitPlugin.Updater
                 string versionUrl = baseUrl.TrimEnd('/') + "/api/revit/plugin-version";
                 if (!string.IsNullOrEmpty(HostRevitVersion) && HostRevitVersion != "unknown")
                     versionUrl += "?revit=" + Uri.EscapeDataString(HostRevitVersion);
-                Http.DefaultRequestHeaders.Clear();
-                Http.DefaultRequestHeaders.Add("X-API-Key", auth.ApiKey);
+                // The key goes on each request, not on the shared client, so a download on
+                // another host never receives it.
+                var probe = new HttpRequestMessage(HttpMethod.Get, versionUrl);
+                probe.Headers.Add("X-API-Key", auth.ApiKey);
 
-                string json = await Http.GetStringAsync(versionUrl);
+                string json = await (await Http.SendAsync(probe)).EnsureSuccessStatusCode().Content.ReadAsStringAsync();
                 var remote = JsonConvert.DeserializeObject<VersionInfo>(json);
                 if (remote == null || string.IsNullOrEmpty(remote.Version))
                 {
@@ -293,7 +295,10 @@ namespace SelleLix.RevitPlugin.Updater
                     return false;
                 }
 
-                byte[] dllBytes = await Http.GetByteArrayAsync(remote.DownloadUrl);
+                var download = new HttpRequestMessage(HttpMethod.Get, remote.DownloadUrl);
+                if (download.RequestUri!.GetLeftPart(UriPartial.Authority) == probe.RequestUri!.GetLeftPart(UriPartial.Authority))
+                    download.Headers.Add("X-API-Key", auth.ApiKey);
+                byte[] dllBytes = await (await Http.SendAsync(download)).EnsureSuccessStatusCode().Content.ReadAsByteArrayAsync();
                 if (dllBytes.Length < 10000)
                 {
                     PluginLog.Write($"[Updater] Downloaded DLL too small ({dllBytes.Length} bytes), skipping");
@@ -423,6 +428,7 @@ namespace SelleLix.RevitPlugin.Updater
                 });
                 PluginLog.Write($"[Updater] Scheduled apply-on-exit helper (pid {p?.Id}): "
                     + $"will copy {pendingDll} → {currentDllPath} once Revit exits");
+                p?.Dispose();
             }
             catch (Exception ex)
             {

@@ -123,9 +123,9 @@ namespace SelleLix.RevitPlugin.Views
             }
             finally
             {
-                // Always re-enabled, even when RefreshUpdaterStatus disabled it for a pending
-                // update; the pending state only returns on the next refresh.
+                // Re-enabled, then refreshed so that a clean pending update keeps it disabled.
                 CheckForUpdatesButton.IsEnabled = true;
+                RefreshUpdaterStatus();
             }
         }
 
@@ -134,8 +134,8 @@ namespace SelleLix.RevitPlugin.Views
             try
             {
                 // The dashboard address comes from the saved server address, or the default server
-                // when none is saved.
-                string url = AuthStore.FrontendUrlFor(_creds?.BaseUrl ?? AuthStore.DefaultBaseUrl);
+                // when none (or an empty one) is saved, as the address row shows.
+                string url = AuthStore.FrontendUrlFor(string.IsNullOrEmpty(_creds?.BaseUrl) ? AuthStore.DefaultBaseUrl : _creds!.BaseUrl!);
                 // UseShellExecute=true is required to open the system's default
                 // browser from a .NET process on Windows.
                 Process.Start(new ProcessStartInfo { FileName = url, UseShellExecute = true });

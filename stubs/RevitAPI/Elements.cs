@@ -33,6 +33,7 @@ namespace Autodesk.Revit.DB
         OST_DuctCurves = -2008000, OST_DuctFitting, OST_DuctAccessory, OST_DuctTerminal,
         OST_FlexDuctCurves, OST_FabricationDuctwork, OST_PipeCurves, OST_PipeFitting,
         OST_PipeAccessory, OST_FlexPipeCurves, OST_Conduit, OST_ConduitFitting, OST_CableTray,
+        OST_CableTrayFitting,
     }
 
     public class Category
@@ -54,7 +55,7 @@ namespace Autodesk.Revit.DB
             [BuiltInCategory.OST_PipeCurves] = "Pipes", [BuiltInCategory.OST_PipeFitting] = "Pipe Fittings",
             [BuiltInCategory.OST_PipeAccessory] = "Pipe Accessories", [BuiltInCategory.OST_FlexPipeCurves] = "Flex Pipes",
             [BuiltInCategory.OST_Conduit] = "Conduits", [BuiltInCategory.OST_ConduitFitting] = "Conduit Fittings",
-            [BuiltInCategory.OST_CableTray] = "Cable Trays",
+            [BuiltInCategory.OST_CableTray] = "Cable Trays", [BuiltInCategory.OST_CableTrayFitting] = "Cable Tray Fittings",
         };
         private static readonly Dictionary<BuiltInCategory, Category> All =
             Names.ToDictionary(kv => kv.Key, kv => new Category(kv.Key, kv.Value));
@@ -167,7 +168,8 @@ namespace Autodesk.Revit.DB
 
     public class Element
     {
-        /// <summary>Built-in parameters are the element's parameters of these names.</summary>
+        /// <summary>Built-in parameters are the element's parameters of these names; a pipe's
+        /// diameter is not the duct diameter (RBS_CURVE_DIAMETER_PARAM).</summary>
         private static readonly Dictionary<BuiltInParameter, string> BuiltInNames = new Dictionary<BuiltInParameter, string>
         {
             [BuiltInParameter.ALL_MODEL_MARK] = "Mark", [BuiltInParameter.FIRE_RATING] = "Fire Rating",
@@ -205,7 +207,8 @@ namespace Autodesk.Revit.DB
 
         public Parameter LookupParameter(string name) => _parameters.FirstOrDefault(p => p.Definition.Name == name);
         public Parameter get_Parameter(BuiltInParameter parameterId) =>
-            BuiltInNames.TryGetValue(parameterId, out var n) ? LookupParameter(n) : null;
+            BuiltInNames.TryGetValue(parameterId, out var n)
+            && !(parameterId == BuiltInParameter.RBS_CURVE_DIAMETER_PARAM && this is Plumbing.Pipe or Plumbing.FlexPipe) ? LookupParameter(n) : null;
         public ParameterSet Parameters => new ParameterSet(_parameters);
 
         /// <summary>Adds or replaces a parameter; its storage type follows the value (null: a string).</summary>

@@ -21,13 +21,20 @@ namespace Autodesk.Revit.DB
         private MEPSystem _system;
         private DuctSystemType _ductSystemType;
         private PipeSystemType _pipeSystemType;
+        private FlowDirectionType _direction = FlowDirectionType.Bidirectional;
 
         public Connector(Element owner, XYZ origin, Domain domain) { Owner = owner; Origin = origin; Domain = domain; }
         public Element Owner { get; }
         public XYZ Origin { get; set; }
         public Domain Domain { get; }
         public ConnectorType ConnectorType { get; set; } = ConnectorType.End;
-        public FlowDirectionType Direction { get; set; } = FlowDirectionType.Bidirectional;
+        /// <summary>Only a duct or pipe connector has a flow direction; asking another one throws.</summary>
+        public FlowDirectionType Direction
+        {
+            get => Domain == Domain.DomainHvac || Domain == Domain.DomainPiping ? _direction
+                : throw new InvalidOperationException("Not a duct or pipe connector.");
+            set => _direction = value;
+        }
         public ConnectorProfileType Shape { get; set; } = ConnectorProfileType.Round;
         public double Radius { get; set; }
         public double Width { get; set; }

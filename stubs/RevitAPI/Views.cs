@@ -52,7 +52,7 @@ namespace Autodesk.Revit.DB
 
     public class TableView : View
     {
-        /// <summary>The body rows, one text per field.</summary>
+        /// <summary>The body rows, one text per field that is not hidden.</summary>
         public List<string[]> Rows { get; } = new List<string[]>();
         public TableData GetTableData() => new TableData(Rows.Count, Rows.Count == 0 ? 0 : Rows.Max(r => r.Length));
     }
@@ -92,5 +92,7 @@ namespace Autodesk.Revit.DB
         private readonly string _name;
         public ScheduleField(string name) { _name = name; }
         public string GetName() => _name;
+        /// <summary>A hidden field has no column in the table's body.</summary>
+        public bool IsHidden { get; set; }
     }
 }

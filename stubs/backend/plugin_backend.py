@@ -3,7 +3,8 @@
 #   python3 plugin_backend.py VERSION FILE [PORT]
 # prints its base URL (http://[::1]:PORT) once listening. GET /api/revit/plugin-version answers
 # {"version": VERSION, "download_url": BASE/download/<file name>} and is refused (401) without an
-# X-API-Key header; GET /download/<file name> serves FILE. The updater skips localhost and
+# X-API-Key header; GET /download/<file name> serves FILE. A FILE that is a URL is answered as the
+# download_url itself (a download on another host). The updater skips localhost and
 # 127.0.0.1 backends, so point the stored credentials' base_url at this [::1] URL.
 import json, os, socket, sys
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
@@ -23,7 +24,8 @@ class Handler(BaseHTTPRequestHandler):
         if route == "/api/revit/plugin-version":
             if not self.headers.get("X-API-Key"):
                 return self.answer(401, b'{"detail": "missing API key"}', "application/json")
-            body = {"version": version, "download_url": f"{base}/download/{name}"}
+            url = path if "://" in path else f"{base}/download/{name}"
+            body = {"version": version, "download_url": url}
             return self.answer(200, json.dumps(body).encode(), "application/json")
         if route == "/download/" + name:
             with open(path, "rb") as f:
