@@ -49,8 +49,7 @@ namespace SelleLix.RevitPlugin.Qaqc{public static partial class QaqcChecks{
         // ---------------------------------------------------------------
         // Thresholds (internal units: feet, unless the name says otherwise)
         // ---------------------------------------------------------------
-        // Cleanout spans: 100 ft on large drains, 50 ft up to 4". The two spans double as the
-        // ratio→percent factor and the 50% flow-coverage threshold.
+        // Cleanout spans: 100 ft on large drains, 50 ft up to 4".
         private const double CleanoutSpanFt = 100.0;
         private const double CleanoutSpanSmallFt = 50.0;
         private const double CleanoutSmallDia = 4.0 / 12.0;

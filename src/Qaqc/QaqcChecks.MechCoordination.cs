@@ -8,7 +8,7 @@ namespace SelleLix.RevitPlugin.Qaqc;
 
 public static partial class QaqcChecks
 {
-    // #4636 — Mech coordination checks. RVT-ME-05/06/07 run from the mechGraph
+    // Mech coordination checks. RVT-ME-05/06/07 run from the mechGraph
     // (which component a pipe/equipment belongs to, system membership, family on an element).
     // ME-08 is retired.
 

@@ -20,7 +20,7 @@ namespace SelleLix.RevitPlugin.Qaqc
     /// </summary>
     public static partial class QaqcChecks
     {
-        #region QAQC-L03-ME-03 · Duct ↔ Rated Wall Crossing Damper Piece-in-Place
+        #region RVT-ME-03 · Duct ↔ Rated Wall Crossing Damper Piece-in-Place
 
         /// <summary>
         /// Every duct that crosses a linked wall that is fire-rated (fire-rating parameter of the
@@ -169,7 +169,7 @@ namespace SelleLix.RevitPlugin.Qaqc
 
         #endregion
 
-        #region QAQC-L04-ME-04 · Hydronic Loop Closure (WSHP↔Condenser, Boiler↔HHW, CWS↔CWR)
+        #region RVT-ME-04 · Hydronic Loop Closure (WSHP↔Condenser, Boiler↔HHW, CWS↔CWR)
 
         // First run of digits in a system name (e.g. "CWS 2" → 2); -1 when there is none.
         private static int SysNumber(string name) { var m = Regex.Match(name ?? "", @"(\d+)"); return m.Success && int.TryParse(m.Groups[1].Value, out var n) ? n : -1; }
