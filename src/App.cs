@@ -209,22 +209,21 @@ namespace SelleLix.RevitPlugin
                 app.CreateRibbonTab(tabName);
 
                 var projectPanel = app.CreateRibbonPanel(tabName, "Project");
-                var assemblyPath = Assembly.GetExecutingAssembly().Location;
 
                 // The class name string must match the command's full type name in this assembly.
                 // A mismatch only surfaces when the button is clicked.
-                var launchBtn = projectPanel.AddItem(
+                projectPanel.AddItem(
                     new PushButtonData(
                         "OpenStructured",
                         "Open\nStructured AI",
-                        assemblyPath,
+                        assemblyLocation,
                         "SelleLix.RevitPlugin.Inspector.ShowInspectorPaneCommand")
                     {
                         ToolTip = "Open the embedded SelleLix panel.",
                         LongDescription = "Opens the embedded SelleLix panel — chat with the model assistant, run analyses, manage your account.",
                         LargeImage = LoadIcon("structured-32.png"),
                         Image = LoadIcon("structured-16.png")
-                    }) as PushButton;
+                    });
 
                 // Dev mode only — environment switcher, gated at runtime by the
                 // dev flag so end users never see it. Set SELLELIX_REVIT_DEV=1
@@ -280,7 +279,7 @@ namespace SelleLix.RevitPlugin
             {
                 // Maps the member names given when the dropdown was built. A null or unknown value
                 // becomes Production.
-                AppEnvironment env = ((RibbonItem)e.NewValue)?.Name switch
+                AppEnvironment env = e.NewValue?.Name switch
                 {
                     "env_local" => AppEnvironment.Local,
                     "env_staging" => AppEnvironment.Staging,

@@ -235,7 +235,7 @@ namespace SelleLix.RevitPlugin
             }
 
             PluginLog.Write($"[FixExecutor] sheet.Name = '{newValue}' on sheet {sheet.SheetNumber} ({sheet.Id})");
-            ((Element)sheet).Name = newValue;
+            sheet.Name = newValue;
             PluginLog.Write("[FixExecutor] sheet.Name OK");
 
             // The undo plan goes through set_parameter_string with "Sheet Name", which routes back
@@ -278,7 +278,7 @@ namespace SelleLix.RevitPlugin
                     null, null, null);
             }
 
-            PluginLog.Write($"[FixExecutor] sheet.SheetNumber = '{newValue}' on sheet {((Element)sheet).Name} ({((Element)sheet).Id})");
+            PluginLog.Write($"[FixExecutor] sheet.SheetNumber = '{newValue}' on sheet {sheet.Name} ({sheet.Id})");
             sheet.SheetNumber = newValue;
             PluginLog.Write("[FixExecutor] sheet.SheetNumber OK");
 

@@ -232,7 +232,7 @@ namespace SelleLix.RevitPlugin
         public List<Dictionary<string, object>> ExtractLevels()
         {
             // Levels come out sorted by elevation, lowest first, in the document's internal units.
-            var levels = new FilteredElementCollector(_doc)
+            return new FilteredElementCollector(_doc)
                 .OfClass(typeof(Level))
                 .Cast<Level>()
                 .OrderBy(l => l.Elevation)
@@ -243,7 +243,6 @@ namespace SelleLix.RevitPlugin
                     ["elevation"] = level.Elevation
                 })
                 .ToList();
-            return levels;
         }
 
         public List<Dictionary<string, object>> BuildConnectionGraph(List<Dictionary<string, object>> elements)

@@ -529,14 +529,14 @@ namespace SelleLix.RevitPlugin.Navigation
                 {
                     PluginLog.Write(
                         $"[Navigate] zoom_target_remapped " +
-                        $"to_title_block_id={((Element)tb).Id.IdValue()}");
+                        $"to_title_block_id={tb.Id.IdValue()}");
                     SafeShowElementsSuppressDialog(uidoc, tb);
                     // The expected view is the sheet itself, not the title block, because
                     // ShowElements on the title block should activate the sheet that owns it.
-                    _pendingZoom = (((Element)tb).Id, ((Element)sheetElem).Id, MaxZoomRetries);
+                    _pendingZoom = (tb.Id, sheetElem.Id, MaxZoomRetries);
                     PluginLog.Write(
-                        $"[Navigate] zoom_deferred_to_next_idle target_id={((Element)tb).Id.IdValue()} " +
-                        $"expected_view_id={((Element)sheetElem).Id.IdValue()} retries={MaxZoomRetries}");
+                        $"[Navigate] zoom_deferred_to_next_idle target_id={tb.Id.IdValue()} " +
+                        $"expected_view_id={sheetElem.Id.IdValue()} retries={MaxZoomRetries}");
                     return;
                 }
 
@@ -544,7 +544,7 @@ namespace SelleLix.RevitPlugin.Navigation
                 SafeShowElementsSuppressDialog(uidoc, sheetElem);
                 // Without a title block, the sheet element is both the zoom target and the
                 // expected view. Its bounding box decides the zoom rect.
-                _pendingZoom = (((Element)sheetElem).Id, ((Element)sheetElem).Id, MaxZoomRetries);
+                _pendingZoom = (sheetElem.Id, sheetElem.Id, MaxZoomRetries);
                 return;
             }
 
@@ -565,7 +565,7 @@ namespace SelleLix.RevitPlugin.Navigation
                         _ => av.ViewType.ToString().ToLowerInvariant()
                     };
                     PluginLog.Write(
-                        $"[Navigate] target_view view_id={((Element)av).Id.IdValue()} kind={viewKind}");
+                        $"[Navigate] target_view view_id={av.Id.IdValue()} kind={viewKind}");
                 }
             }
             catch { }
@@ -777,7 +777,7 @@ namespace SelleLix.RevitPlugin.Navigation
             {
                 PluginLog.Write(
                     $"[Navigate] zoom_skipped reason=no_bbox " +
-                    $"view_id={((Element)activeView).Id.IdValue()}");
+                    $"view_id={activeView.Id.IdValue()}");
                 return false;
             }
 
@@ -850,7 +850,7 @@ namespace SelleLix.RevitPlugin.Navigation
                 // A view can be active without an open UIView, for example right after a swap, and
                 // then the zoom fails and the caller retries.
                 uiv = uidoc.GetOpenUIViews()
-                           .FirstOrDefault(v => v.ViewId == ((Element)activeView).Id);
+                           .FirstOrDefault(v => v.ViewId == activeView.Id);
             }
             catch { return false; }
 
@@ -858,7 +858,7 @@ namespace SelleLix.RevitPlugin.Navigation
             {
                 PluginLog.Write(
                     $"[Navigate] zoom_skipped reason=no_open_uiview " +
-                    $"view_id={((Element)activeView).Id.IdValue()}");
+                    $"view_id={activeView.Id.IdValue()}");
                 return false;
             }
 
@@ -868,7 +868,7 @@ namespace SelleLix.RevitPlugin.Navigation
                 // corners to see whether the view moved.
                 uiv.ZoomAndCenterRectangle(lo, hi);
                 PluginLog.Write(
-                    $"[Navigate] zoom view_id={((Element)activeView).Id.IdValue()} " +
+                    $"[Navigate] zoom view_id={activeView.Id.IdValue()} " +
                     $"element_id={zoomTarget.Id.IdValue()} " +
                     $"rect_min=({lo.X:F2},{lo.Y:F2}) " +
                     $"rect_max=({hi.X:F2},{hi.Y:F2})");
@@ -877,7 +877,7 @@ namespace SelleLix.RevitPlugin.Navigation
             catch (Exception ex)
             {
                 PluginLog.Write(
-                    $"[Navigate] zoom_failed view_id={((Element)activeView).Id.IdValue()} " +
+                    $"[Navigate] zoom_failed view_id={activeView.Id.IdValue()} " +
                     $"exception={ex.GetType().Name} msg=\"{ex.Message}\"");
                 return false;
             }

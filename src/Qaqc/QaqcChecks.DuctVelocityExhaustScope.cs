@@ -30,7 +30,7 @@ public static partial class QaqcChecks
         int calced = 0, exceed = 0, evaluated = 0;
         var perSys = new Dictionary<string, (int BadSegs, List<Element> Worst, HashSet<long> Seen)>();
         var scored = new List<(Element E, double Vfpm, double LimitFpm, string System)>();
-        foreach (var duct in ducts!)
+        foreach (var duct in ducts)
         {
             // Time budget of 150 s. Ducts not reached are never counted as calced, so they lower
             // the coverage percentage the same way zero-flow ducts do.
@@ -123,11 +123,11 @@ public static partial class QaqcChecks
         foreach (var ms in new FilteredElementCollector(doc).OfClass(typeof(MechanicalSystem)).Cast<MechanicalSystem>())
         {
             // A system whose type can't be resolved gets an empty name and is never matched.
-            var typeName = doc.GetElement(((Element)ms).GetTypeId())?.Name ?? "";
+            var typeName = doc.GetElement(ms.GetTypeId())?.Name ?? "";
             // Substring match, so any type name containing "kitchen exhaust" in any casing
             // qualifies.
             if (typeName.IndexOf("kitchen exhaust", StringComparison.OrdinalIgnoreCase) >= 0)
-                keSystemIds.Add(ElementIdCompat.IdValue(((Element)ms).Id));
+                keSystemIds.Add(ElementIdCompat.IdValue(ms.Id));
         }
 
         if (keSystemIds.Count == 0)

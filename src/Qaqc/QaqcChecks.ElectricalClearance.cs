@@ -41,7 +41,7 @@ public static partial class QaqcChecks
 
         var equip = new FilteredElementCollector(doc)
             .OfCategory(BuiltInCategory.OST_ElectricalEquipment)
-            .WhereElementIsNotElementType().Cast<Element>()
+            .WhereElementIsNotElementType()
             .Where(e => rxElec.IsMatch(FamilyAndTypeName(e) ?? "")
                 && !rxExclude.IsMatch(FamilyAndTypeName(e) ?? ""))
             .ToList();
@@ -76,8 +76,8 @@ public static partial class QaqcChecks
             var bb = e.get_BoundingBox(null);
             if (bb == null) continue;
             var catId = (BuiltInCategory)ElementIdCompat.IdValue(e.Category.Id);
-            bool isFeeder = (long)catId == (long)BuiltInCategory.OST_Conduit
-                          || (long)catId == (long)BuiltInCategory.OST_ConduitFitting;
+            bool isFeeder = catId == BuiltInCategory.OST_Conduit
+                          || catId == BuiltInCategory.OST_ConduitFitting;
             mepBoxes.Add((e,
                 new[] { bb.Min.X, bb.Min.Y, bb.Min.Z, bb.Max.X, bb.Max.Y, bb.Max.Z },
                 isFeeder));

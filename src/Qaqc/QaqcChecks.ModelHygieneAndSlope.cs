@@ -86,7 +86,7 @@ public static partial class QaqcChecks
         var multiLinks = new List<string>();
         var multiLinkEls = new List<Element>();
         foreach (var grp in new FilteredElementCollector(doc).OfClass(typeof(RevitLinkInstance))
-                     .Cast<RevitLinkInstance>().GroupBy(li => ElementIdCompat.IdValue(((Element)li).GetTypeId())))
+                     .Cast<RevitLinkInstance>().GroupBy(li => ElementIdCompat.IdValue(li.GetTypeId())))
         {
             var lst = grp.ToList();
             if (lst.Count > 1)
@@ -111,7 +111,7 @@ public static partial class QaqcChecks
         // CAD imports/links, grouped by type name.
         var cadGroups = new FilteredElementCollector(doc)
             .OfClass(typeof(ImportInstance)).Cast<ImportInstance>()
-            .GroupBy(imp => doc.GetElement(((Element)imp).GetTypeId())?.Name ?? ((Element)imp).Category?.Name ?? "CAD")
+            .GroupBy(imp => doc.GetElement(imp.GetTypeId())?.Name ?? imp.Category?.Name ?? "CAD")
             .OrderByDescending(gp => gp.Count()).ToList();
         int cadCount = cadGroups.Sum(gp => gp.Count());
         if (cadCount > 0)
@@ -154,7 +154,7 @@ public static partial class QaqcChecks
             offSheet = new FilteredElementCollector(doc).OfClass(typeof(View)).Cast<View>()
                 .Count(v => !v.IsTemplate && v.ViewType != ViewType.DrawingSheet &&
                             v.ViewType != ViewType.ProjectBrowser && v.ViewType != ViewType.SystemBrowser &&
-                            v.ViewType != ViewType.Schedule && !onSheets.Contains(ElementIdCompat.IdValue(((Element)v).Id)));
+                            v.ViewType != ViewType.Schedule && !onSheets.Contains(ElementIdCompat.IdValue(v.Id)));
         }
         catch { }
         if (offSheet > 0)

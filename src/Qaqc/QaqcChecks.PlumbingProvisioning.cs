@@ -29,14 +29,13 @@ namespace SelleLix.RevitPlugin.Qaqc
             var hwrPipes = g.Pipes.Where(p => StartsWithSys(p.SystemName, "HWR")).Select(p => p.Id).ToList();
             // A balancing valve is "on this HWR network" if an element connected to it shares a
             // component with an HWR pipe.
-            var balancingValveRgx = RxBalance;
             var allValves = new FilteredElementCollector(doc)
                 .WherePasses(new ElementMulticategoryFilter(new System.Collections.Generic.List<BuiltInCategory>
                 {
                     BuiltInCategory.OST_PipeFitting, BuiltInCategory.OST_PipeAccessory
                 }))
                 .WhereElementIsNotElementType().ToList();
-            var balValves = allValves.Where(e => balancingValveRgx.IsMatch(FamilyAndTypeName(e) ?? "")).ToList();
+            var balValves = allValves.Where(e => RxBalance.IsMatch(FamilyAndTypeName(e) ?? "")).ToList();
 
             int networks = 0;
             int withBalancing = 0;
@@ -88,14 +87,12 @@ namespace SelleLix.RevitPlugin.Qaqc
             }
 
             // Heater <-> tank pairing (RVT-PL-08) -------------------------------------------------
-            var heaterRgx = RxWaterHeater;
-            var expTankRgx = RxExpTank;
             var heaters = new FilteredElementCollector(doc)
                 .OfCategory(BuiltInCategory.OST_MechanicalEquipment).WhereElementIsNotElementType()
-                .Where(e => heaterRgx.IsMatch(FamilyAndTypeName(e) ?? "")).ToList();
+                .Where(e => RxWaterHeater.IsMatch(FamilyAndTypeName(e) ?? "")).ToList();
             var tanks = new FilteredElementCollector(doc)
                 .OfCategory(BuiltInCategory.OST_MechanicalEquipment).WhereElementIsNotElementType()
-                .Where(e => expTankRgx.IsMatch(FamilyAndTypeName(e) ?? "")).ToList();
+                .Where(e => RxExpTank.IsMatch(FamilyAndTypeName(e) ?? "")).ToList();
             var tankPts = tanks
                 .Select(t => ElemXyz(t)).Where(p => p != null).ToList();
             double plantRoomFt = 30.0;               // plant-room pairing extent (best-effort)
@@ -141,14 +138,13 @@ namespace SelleLix.RevitPlugin.Qaqc
             ResolveLevels(doc);
             int counter = 0;
 
-            var cleanoutRgx = RxCleanout;
             var cleanouts = new FilteredElementCollector(doc)
                 .WherePasses(new ElementMulticategoryFilter(new System.Collections.Generic.List<BuiltInCategory>
                 {
                     BuiltInCategory.OST_PipeFitting, BuiltInCategory.OST_PipeAccessory
                 }))
                 .WhereElementIsNotElementType()
-                .Where(e => cleanoutRgx.IsMatch(FamilyAndTypeName(e) ?? ""))
+                .Where(e => RxCleanout.IsMatch(FamilyAndTypeName(e) ?? ""))
                 .ToList();
             var gravityPipes = new FilteredElementCollector(doc)
                 .OfCategory(BuiltInCategory.OST_PipeCurves)
@@ -244,10 +240,9 @@ namespace SelleLix.RevitPlugin.Qaqc
             var g = BuildPlumbGraph(doc);
             int counter = 0;
 
-            var pattern = RxSump;
             var pumps = new FilteredElementCollector(doc)
                 .OfCategory(BuiltInCategory.OST_MechanicalEquipment).WhereElementIsNotElementType()
-                .Where(e => pattern.IsMatch(FamilyAndTypeName(e) ?? ""))
+                .Where(e => RxSump.IsMatch(FamilyAndTypeName(e) ?? ""))
                 .ToList();
             // No matching pumps means N/A even when a placeholder ejector exists, because the
             // ejector check below never runs.

@@ -37,7 +37,7 @@ namespace SelleLix.RevitPlugin.Qaqc
         {
             var sw = Stopwatch.StartNew();
             var res = new QaqcRunResult { CheckId = "RVT-ME-03" };
-            var L = ResolveLevels(doc);
+            ResolveLevels(doc);
             int seq = 0;
 
             // Fire/smoke dampers (host): duct accessories whose family/type name names a

@@ -16,12 +16,10 @@ public class RunQaqcChecksCommand:IExternalCommand{public Result Execute(Externa
    PluginLog.Info("Qaqc",$"{code}: {result.Summary}");
    foreach(var i in result.Issues)
    {
-    const string prefix = "  [";
-    const string midfix = "] ";
-    string list=string.Join(", ",i.Elements.ConvertAll<string>(e=>e.Label+" (id "+e.ElementId+")"));
+    string list=string.Join(", ",i.Elements.ConvertAll(e=>e.Label+" (id "+e.ElementId+")"));
     // The severity is left-aligned and padded to six characters so that finding lines stay aligned
     // in the log.
-    PluginLog.Info("Qaqc",$"{prefix}{i.Severity,-6}{midfix}{i.Id} {i.Title} | {i.Location} | {list}");
+    PluginLog.Info("Qaqc",$"  [{i.Severity,-6}] {i.Id} {i.Title} | {i.Location} | {list}");
    }
    res+=$"{code}: {result.Issues.Count} issues in {result.ElapsedMs}ms\n";
   }
