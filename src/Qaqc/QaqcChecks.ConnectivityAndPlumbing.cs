@@ -26,7 +26,7 @@ public static partial class QaqcChecks
         var result = new QaqcRunResult { CheckId = "RVT-PL-04" };
         ResolveLevels(doc);
         int ord = 0;
-        int dsEle = 0;
+        int drainFixtures = 0;
         // 0) Fixture stubs to LINKED-model fixtures: open pipe-end connectors within STUB of any
         //    plumbing-fixture location in loaded linked models are expected stubs, classified INFORMATIONAL, not flagged.
         var fixturePts = new List<XYZ>();
@@ -47,8 +47,8 @@ public static partial class QaqcChecks
         foreach (var e in new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_PlumbingFixtures).WhereElementIsNotElementType())
         {
             // The gravity test only runs on fixtures whose family/type name matches the drain
-            // pattern, and dsEle counts only those.
-            var fn = FamilyAndTypeName(e) ?? ""; if (!RxDrainFixture.IsMatch(fn)) continue; dsEle++;
+            // pattern, and drainFixtures counts only those.
+            var fn = FamilyAndTypeName(e) ?? ""; if (!RxDrainFixture.IsMatch(fn)) continue; drainFixtures++;
             bool ok = false;
             foreach (var c in ConnectorsOf(e))
                 try { if (c.MEPSystem != null && c.MEPSystem.IsValidObject && IsGravitySys(c.MEPSystem.Name)) { ok = true; break; } } catch { }
@@ -123,7 +123,7 @@ public static partial class QaqcChecks
         // Off-gravity drains make up the only failure. Open equipment and each affected system add
         // one warning apiece, while expected stubs add nothing.
         int fail = (ungravDrain.Count > 0 ? 1 : 0), warn = (eqOpen.Count > 0 ? 1 : 0) + uncBySys.Count;
-        result.Summary = $"{Verdict(fail, warn, true)} — {dsEle} drain fixtures ({ungravDrain.Count} off-gravity), " +
+        result.Summary = $"{Verdict(fail, warn, true)} — {drainFixtures} drain fixtures ({ungravDrain.Count} off-gravity), " +
             $"{eqOpen.Count} equipment with open connectors; {realOpen} real open pipe/fitting connector(s) across {uncBySys.Count} system(s), " +
             $"{stubFix} expected stub(s) to linked-model fixtures (informational).";
         return result;
@@ -298,7 +298,7 @@ public static partial class QaqcChecks
             l.Add(id);
         }
 
-        int zones = comp.Count, span50 = 0;
+        int zones = comp.Count, overSpanZones = 0;
         foreach (var (_, idsIn) in comp)
         {
             double lo = double.PositiveInfinity, hi = double.NegativeInfinity;
@@ -315,7 +315,7 @@ public static partial class QaqcChecks
             double span = hi - lo;
             // A span exactly equal to the limit passes. Only spans strictly above it are findings.
             if (span <= PressureSpanMaxFt) continue;
-            span50++;
+            overSpanZones++;
             // The finding is placed on the highest pipe, and the lowest pipe is attached as a
             // second reference.
             g.Elem.TryGetValue(hiId, out var el);
@@ -328,8 +328,8 @@ public static partial class QaqcChecks
         }
 
         w.Stop(); result.ElapsedMs = w.ElapsedMilliseconds;
-        result.Summary = $"{Verdict(span50, 0, true)} — {zones} domestic-water zone(s) (by connected network), {prvCount} PRV instance(s); " +
-                         $"{span50} zone(s) exceed the {PressureSpanMaxFt:F0} ft static-head feasibility span. " +
+        result.Summary = $"{Verdict(overSpanZones, 0, true)} — {zones} domestic-water zone(s) (by connected network), {prvCount} PRV instance(s); " +
+                         $"{overSpanZones} zone(s) exceed the {PressureSpanMaxFt:F0} ft static-head feasibility span. " +
                          "Zones approximated by connected component; per-floor psi requires populated PRV/booster setpoints (report the zone ranges against the drawing set).";
         return result;
     }
@@ -341,27 +341,27 @@ public static partial class QaqcChecks
         var result = new QaqcRunResult { CheckId = "RVT-PL-07" };
         ResolveLevels(doc);
         int wh = 0;
-        var watWith = new FilteredElementCollector(doc).WherePasses(new ElementMulticategoryFilter(new List<BuiltInCategory>
+        var accessoriesAndFittings = new FilteredElementCollector(doc).WherePasses(new ElementMulticategoryFilter(new List<BuiltInCategory>
             { BuiltInCategory.OST_PipeAccessory, BuiltInCategory.OST_PipeFitting })).WhereElementIsNotElementType().ToList();
-        var warrestors = watWith.Where(e => RxWha.IsMatch(FamilyAndTypeName(e) ?? "")).ToList();
-        var wconsumers = new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_PlumbingFixtures).WhereElementIsNotElementType().ToList()
+        var arrestors = accessoriesAndFittings.Where(e => RxWha.IsMatch(FamilyAndTypeName(e) ?? "")).ToList();
+        var fastClosingPoints = new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_PlumbingFixtures).WhereElementIsNotElementType().ToList()
                           .Where(e => RxFastClose.IsMatch(FamilyAndTypeName(e) ?? "")).ToList();
-        if (wconsumers.Count == 0)
-        { w.Stop(); result.ElapsedMs = w.ElapsedMilliseconds; result.Summary = $"N/A — no fast-closing demand points (flushometer/washer/dishwasher/solenoid) found. {warrestors.Count} arrestor(s) modeled."; return result; }
+        if (fastClosingPoints.Count == 0)
+        { w.Stop(); result.ElapsedMs = w.ElapsedMilliseconds; result.Summary = $"N/A — no fast-closing demand points (flushometer/washer/dishwasher/solenoid) found. {arrestors.Count} arrestor(s) modeled."; return result; }
         // When no arrestor exists at all, the check reports one systemic finding listing every
         // fast-closing point. It then returns without doing the per-point proximity test.
-        if (warrestors.Count == 0)
+        if (arrestors.Count == 0)
         {
-            result.Issues.Add(Grouped("RVT-PL-07", ref wh, "high", $"Water hammer arrestors not modeled ({wconsumers.Count} fast-closing demand points)", "Model-wide",
-                "Required by General Note 2 — zero arrestors exist in the model; add them at the fast-closing valve locations listed.", wconsumers));
+            result.Issues.Add(Grouped("RVT-PL-07", ref wh, "high", $"Water hammer arrestors not modeled ({fastClosingPoints.Count} fast-closing demand points)", "Model-wide",
+                "Required by General Note 2 — zero arrestors exist in the model; add them at the fast-closing valve locations listed.", fastClosingPoints));
             w.Stop(); result.ElapsedMs = w.ElapsedMilliseconds;
-            result.Summary = $"FAIL — General Note 2 requires arrestors but NONE are modeled; {wconsumers.Count} fast-closing demand point(s) uncovered (one systemic finding).";
+            result.Summary = $"FAIL — General Note 2 requires arrestors but NONE are modeled; {fastClosingPoints.Count} fast-closing demand point(s) uncovered (one systemic finding).";
             return result;
         }
         // Arrestors whose location cannot be resolved are dropped and cannot cover anything.
-        var arLocs = warrestors.Select(w2 => ( w2, ElemXyz(w2))).Where(x => x.Item2 != null).ToList();
+        var arLocs = arrestors.Select(w2 => ( w2, ElemXyz(w2))).Where(x => x.Item2 != null).ToList();
         var uncovered = new List<Element>();
-        foreach (var e in wconsumers)
+        foreach (var e in fastClosingPoints)
         {
             if (w.ElapsedMilliseconds > 150_000) break;
             // Demand points without a location are skipped. They are counted neither as covered
@@ -377,7 +377,7 @@ public static partial class QaqcChecks
                 $"No arrestor within {WhaReachFt * 0.3048:F1} m of these fast-closing demand points — add one on each connected branch.", uncovered));
         w.Stop(); result.ElapsedMs = w.ElapsedMilliseconds;
         // Any uncovered point makes the whole check a failure, and there are no warning outcomes.
-        result.Summary = $"{Verdict(uncovered.Count > 0 ? 1 : 0, 0, true)} — {warrestors.Count} arrestor(s), {wconsumers.Count} fast-closing demand point(s); " +
+        result.Summary = $"{Verdict(uncovered.Count > 0 ? 1 : 0, 0, true)} — {arrestors.Count} arrestor(s), {fastClosingPoints.Count} fast-closing demand point(s); " +
             $"{uncovered.Count} uncovered (straight-line proximity {WhaReachFt*0.3048:F0} m as a branch-path proxy).";
         return result;
     }

@@ -62,7 +62,7 @@ namespace SelleLix.RevitPlugin.Qaqc{public static partial class QaqcChecks{
         private const double VelMainFpm = 1500.0;
         private const double VelBranchFpm = 1000.0;
         // Drain slope: 1% from 3" up, 1/4" per foot below.
-        private const double SlopeBig = 3.0 / 12.0;
+        private const double SlopeBigDia = 3.0 / 12.0;
         private const double SlopeMinSmall = 0.25 / 12.0;
         private const double WhaReachFt = 20.0;
         // 30–80 psi at 0.433 psi/ft of static head.
@@ -133,13 +133,13 @@ namespace SelleLix.RevitPlugin.Qaqc{public static partial class QaqcChecks{
         // Solids of an element in its own document's coordinates; empty when it has no geometry.
         private static List<Solid> GetSolids(Element e)
         {
-            var a = new fq { solids = new List<Solid>() };
+            var a = new SolidAccumulator { solids = new List<Solid>() };
             var g = e.get_Geometry(new Options());
             if (g != null) CollectSolids(g, ref a);
             return a.solids;
         }
 
-        struct fq { public List<Solid> solids; }
+        struct SolidAccumulator { public List<Solid> solids; }
 
         /// <summary>
         /// Coarse plan-grid index of curves, built once in another frame (a link's): each curve's

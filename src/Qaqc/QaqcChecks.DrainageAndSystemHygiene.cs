@@ -35,7 +35,7 @@ namespace SelleLix.RevitPlugin.Qaqc
             // Only gravity pipes and non-pipe nodes such as fittings and accessories extend a
             // subnetwork. A pipe on a non-gravity system stops the trace, so pressure piping never
             // joins two drainage networks.
-            bool InSub(long rx) => gravIds.Contains(rx) || (g.Node.TryGetValue(rx, out var pn) && pn.Kind != "pipe" && pn.Kind != "flex-pipe");
+            bool InSub(long id) => gravIds.Contains(id) || (g.Node.TryGetValue(id, out var pn) && pn.Kind != "pipe" && pn.Kind != "flex-pipe");
             int subnetworks = 0;
             double NodeMinZ(MepNode ss) => ss.IsLinear ? Math.Min(ss.EndA.Z, ss.EndB.Z) : ss.Origin.Z;
             if (gravIds.Count == 0)
@@ -94,7 +94,7 @@ namespace SelleLix.RevitPlugin.Qaqc
             // Pair comparisons run on connected gravity pipe pairs only (directly or
             // through one intermediate fitting node).
             var seen = new HashSet<(long, long)>();
-            var appliedTransitions = new List<(Element down, Element up, double bigDia, double smallDia)>();
+            var reductions = new List<(Element down, Element up, double bigDia, double smallDia)>();
             var indeterminatePairs = new List<(Element big, Element small)>();
             foreach (var seed in gravIds)
             {
@@ -140,23 +140,23 @@ namespace SelleLix.RevitPlugin.Qaqc
                         if (smallD + 1e-6 >= bigD) continue;   // same/larger downstream — benign, not a fail
                         // The downstream pipe is stored first because it is the element the issue
                         // points at.
-                        appliedTransitions.Add((small, big, bigD, smallD));
+                        reductions.Add((small, big, bigD, smallD));
                     }
                 }
             }
-            if (appliedTransitions.Count > 0)
+            if (reductions.Count > 0)
             {
                 // The list is sorted by the size of the reduction, largest first, so the 20 cited
                 // in the text are the worst.
-                var head = appliedTransitions.OrderByDescending(r => r.bigDia - r.smallDia).ToList();
+                var sorted = reductions.OrderByDescending(r => r.bigDia - r.smallDia).ToList();
                 // Diameters are multiplied by 12 for the label, so 0.3333 prints as Ø4" and 0.25
                 // as Ø3".
-                var bits = string.Join("; ", head.Take(20).Select(r => $"Ø{r.bigDia*12:F0}\"→Ø{r.smallDia*12:F0}\" at {ElementIdCompat.IdValue(r.down.Id)} ({RefLevelName(r.down)})"));
-                var issue = new QaqcIssueDto { Id = $"RVT-PL-02-{++idx:D2}", Title = $"{appliedTransitions.Count} gravity drainage transitions reduce diameter downstream",
+                var bits = string.Join("; ", sorted.Take(20).Select(r => $"Ø{r.bigDia*12:F0}\"→Ø{r.smallDia*12:F0}\" at {ElementIdCompat.IdValue(r.down.Id)} ({RefLevelName(r.down)})"));
+                var issue = new QaqcIssueDto { Id = $"RVT-PL-02-{++idx:D2}", Title = $"{reductions.Count} gravity drainage transitions reduce diameter downstream",
                     Severity = "high", Location = "Gravity drainage (S/CD/SD)",
-                    Description = $"{appliedTransitions.Count} gravity drainage transitions reduce diameter downstream — plumbing-code defect and clog risk. Transitions: {bits}{(head.Count > 20 ? $"; plus {head.Count - 20} more" : "")}. A few at trap arms may be legitimate — engineer to verify." };
+                    Description = $"{reductions.Count} gravity drainage transitions reduce diameter downstream — plumbing-code defect and clog risk. Transitions: {bits}{(sorted.Count > 20 ? $"; plus {sorted.Count - 20} more" : "")}. A few at trap arms may be legitimate — engineer to verify." };
                 // Every transition is attached as an element even though the text lists only 20.
-                foreach (var r in head) issue.Elements.Add(Ref(r.down, $"Ø{r.bigDia*12:F0}\"→Ø{r.smallDia*12:F0}\" {ElementIdCompat.IdValue(r.down.Id)}"));
+                foreach (var r in sorted) issue.Elements.Add(Ref(r.down, $"Ø{r.bigDia*12:F0}\"→Ø{r.smallDia*12:F0}\" {ElementIdCompat.IdValue(r.down.Id)}"));
                 result.Issues.Add(issue);
             }
             if (indeterminatePairs.Count > 0)
@@ -172,8 +172,8 @@ namespace SelleLix.RevitPlugin.Qaqc
             sw.Stop(); result.ElapsedMs = sw.ElapsedMilliseconds;
             // Only downstream reductions count as failures. Indeterminate pairs are passed to the
             // verdict as zero.
-            result.Summary = $"{Verdict(appliedTransitions.Count, 0, true)} — traced {subnetworks} gravity subnetwork(s) to their outfalls " +
-                $"(lowest connector); compared {pairsChecked} connected pipe pairs; {appliedTransitions.Count} downstream reduction(s), " +
+            result.Summary = $"{Verdict(reductions.Count, 0, true)} — traced {subnetworks} gravity subnetwork(s) to their outfalls " +
+                $"(lowest connector); compared {pairsChecked} connected pipe pairs; {reductions.Count} downstream reduction(s), " +
                 $"{indeterminatePairs.Count} indeterminate transition(s) reported separately as informational. " +
                 $"Flow direction from the topological outfall trace, not drawing citations.";
             return result;
@@ -307,7 +307,7 @@ namespace SelleLix.RevitPlugin.Qaqc
                     foreach (Connector cn in ConnectorsOf(e)) { try { if (cn.MEPSystem != null && cn.MEPSystem.IsValidObject) { hasSys = true; break; } } catch { } }
                 }
                 // A family instance without an MEP model is not counted as an orphan.
-                if (!hasSys && !(e is FamilyInstance fiFair && fiFair.MEPModel == null)) orphans.Add(e);
+                if (!hasSys && !(e is FamilyInstance fi && fi.MEPModel == null)) orphans.Add(e);
             }
             return orphans;
         }

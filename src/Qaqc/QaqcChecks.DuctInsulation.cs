@@ -37,15 +37,15 @@ namespace SelleLix.RevitPlugin.Qaqc
             }
 
             // Collect all duct elements (regular + flex, non-type).
-            List<Element> dp = new FilteredElementCollector(doc)
+            List<Element> allDucts = new FilteredElementCollector(doc)
                 .WherePasses(new ElementMulticategoryFilter(new List<BuiltInCategory>
                     { BuiltInCategory.OST_DuctCurves, BuiltInCategory.OST_FlexDuctCurves }))
                 .WhereElementIsNotElementType().ToList();
             // "SupplyAir" classification only.
-            List<Element> supplyDucts = dp.Where(d => DuctClassName(d).Equals("SupplyAir", StringComparison.OrdinalIgnoreCase)).ToList();
+            List<Element> supplyDucts = allDucts.Where(d => DuctClassName(d).Equals("SupplyAir", StringComparison.OrdinalIgnoreCase)).ToList();
             // A duct classed SupplyAir whose system name starts with "OA" lands in both lists; the
             // GroupBy below keeps it once.
-            List<Element> oaDucts = dp.Where(d => StartsWithSys((d as MEPCurve)?.MEPSystem?.Name, "OA")).ToList();
+            List<Element> oaDucts = allDucts.Where(d => StartsWithSys((d as MEPCurve)?.MEPSystem?.Name, "OA")).ToList();
             // Only supply / outside-air runs are checked; return / exhaust / other are skipped.
             List<Element> requiredDucts = supplyDucts.Concat(oaDucts)
                 .GroupBy(d => ElementIdCompat.IdValue(d.Id)).Select(gp => gp.First()).ToList();

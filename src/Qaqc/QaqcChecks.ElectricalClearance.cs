@@ -25,9 +25,9 @@ public static partial class QaqcChecks
 
         const double clearInches = 36;     // NEC 110.26 working space
         const double vbandInches = 72;     // 110.26(E) dedicated space above equipment
-        const double footInches = 30;      // 110.26 min working-space width
+        const double minWidthInches = 30;      // 110.26 min working-space width
         const double zThreshIn = 78;       // working-space height from equipment base
-        const double adjFtMm = 150;        // own-feeder exemption pad
+        const double feederPadMm = 150;        // own-feeder exemption pad
         var rxElec = new System.Text.RegularExpressions.Regex(
             @"panel|switchboard|switch\s*gear|distribution|\bmcc\b|\bmdp\b|transformer|panelboard",
             System.Text.RegularExpressions.RegexOptions.IgnoreCase);
@@ -112,9 +112,9 @@ public static partial class QaqcChecks
 
             double bboxTopZ = bb.Max.Z, bboxBotZ = bb.Min.Z;
             // dedicated space: equipment footprint up to 6 ft above its top
-            var baseBox = new[] { bb.Min.X, bb.Min.Y, bboxTopZ, bb.Max.X, bb.Max.Y, bboxTopZ + PIn(vbandInches) };
+            var dedicatedBox = new[] { bb.Min.X, bb.Min.Y, bboxTopZ, bb.Max.X, bb.Max.Y, bboxTopZ + PIn(vbandInches) };
             // Non-family elements have no facing, so they are treated as facing +Y.
-            var ff = (eq as FamilyInstance)?.FacingOrientation ?? new XYZ(0, 1, 0);
+            var facing = (eq as FamilyInstance)?.FacingOrientation ?? new XYZ(0, 1, 0);
 
             // working face = whichever host axis the facing vector runs along
             double zoneTopZ = bboxBotZ + PIn(zThreshIn);
@@ -122,9 +122,9 @@ public static partial class QaqcChecks
 
             // Ties (for example a 45° facing) pick the X axis. A facing vector with no horizontal
             // component yields pos = true on X, putting the zone on the +X side.
-            if (Math.Abs(ff.X) >= Math.Abs(ff.Y))
+            if (Math.Abs(facing.X) >= Math.Abs(facing.Y))
             {
-                bool pos = ff.X >= 0;
+                bool pos = facing.X >= 0;
                 double faceX = pos ? bb.Max.X : bb.Min.X;
                 double xMin = pos ? faceX : faceX - PIn(clearInches);
                 double xMax = pos ? faceX + PIn(clearInches) : faceX;
@@ -132,35 +132,35 @@ public static partial class QaqcChecks
                 // The zone is centred on the equipment and is at least 30 in wide. For example, a
                 // 20 in wide panel gets a 30 in band, 5 in past each side, while a 48 in
                 // switchboard keeps its own width.
-                double yHalf = Math.Max(bb.Max.Y - bb.Min.Y, PIn(footInches)) / 2;
+                double yHalf = Math.Max(bb.Max.Y - bb.Min.Y, PIn(minWidthInches)) / 2;
                 zone = new[] { xMin, yCtr - yHalf, bboxBotZ, xMax, yCtr + yHalf, zoneTopZ };
             }
             else
             {
-                bool pos = ff.Y >= 0;
+                bool pos = facing.Y >= 0;
                 double faceY = pos ? bb.Max.Y : bb.Min.Y;
                 double yMin = pos ? faceY : faceY - PIn(clearInches);
                 double yMax = pos ? faceY + PIn(clearInches) : faceY;
                 double xCtr = (bb.Min.X + bb.Max.X) / 2;
-                double xHalf = Math.Max(bb.Max.X - bb.Min.X, PIn(footInches)) / 2;
+                double xHalf = Math.Max(bb.Max.X - bb.Min.X, PIn(minWidthInches)) / 2;
                 zone = new[] { xCtr - xHalf, yMin, bboxBotZ, xCtr + xHalf, yMax, zoneTopZ };
             }
 
-            double pad = PMm(adjFtMm);
+            double pad = PMm(feederPadMm);
             var padded = new[] { bb.Min.X - pad, bb.Min.Y - pad, bb.Min.Z - pad,
                                bb.Max.X + pad, bb.Max.Y + pad, bb.Max.Z + pad };
             foreach (var fTuple in mepBoxes)
             {
                 if (ElementIdCompat.IdValue(fTuple.e.Id) == ElementIdCompat.IdValue(eq.Id)) continue;
                 var foreignBox = fTuple.bb;
-                var sOverlap = overlap(foreignBox, padded);
+                var padOverlap = overlap(foreignBox, padded);
                 // This exemption is checked before either zone, so a conduit within 150 mm of the
                 // equipment box is never reported, even if it also crosses the working or
                 // dedicated zone. Other categories there are still tested against both zones.
-                if (sOverlap > 0 && fTuple.isFeeder) continue;     // touches the equipment itself — its own feeder
-                var iOverlap = overlap(foreignBox, baseBox);
+                if (padOverlap > 0 && fTuple.isFeeder) continue;     // touches the equipment itself — its own feeder
+                var dedOverlap = overlap(foreignBox, dedicatedBox);
                 var wOverlap = overlap(foreignBox, zone);
-                if (iOverlap <= 0 && wOverlap <= 0) continue;
+                if (dedOverlap <= 0 && wOverlap <= 0) continue;
                 hits++;
                 long panel = ElementIdCompat.IdValue(eq.Id);
                 // An element crossing both zones is filed under working clearance only. Each
@@ -233,13 +233,13 @@ public static partial class QaqcChecks
                 .OfCategory(BuiltInCategory.OST_Rooms).WhereElementIsNotElementType().OfType<Room>()
                 .Where(r => r.Area > 0))
             {
-                var tname = r.get_Parameter(BuiltInParameter.ROOM_NAME)?.AsString() ?? "";
-                if (!rxElecRoom.IsMatch(tname)) continue;
+                var roomName = r.get_Parameter(BuiltInParameter.ROOM_NAME)?.AsString() ?? "";
+                if (!rxElecRoom.IsMatch(roomName)) continue;
                 var bb = r.get_BoundingBox(null);
                 if (bb == null) continue;
                 var num = r.get_Parameter(BuiltInParameter.ROOM_NUMBER)?.AsString() ?? "";
                 // A room with no number is labelled by its name alone.
-                elecRooms.Add((r, inv, bb, string.IsNullOrWhiteSpace(num) ? tname : $"{tname} {num}"));
+                elecRooms.Add((r, inv, bb, string.IsNullOrWhiteSpace(num) ? roomName : $"{roomName} {num}"));
             }
         }
 
@@ -254,7 +254,7 @@ public static partial class QaqcChecks
             foreach (var (room, inv, bb, name) in elecRooms)
             {
                 if (sw.ElapsedMilliseconds > 150000) break;
-                var mm = bb.Min; var xm = bb.Max;
+                var lo = bb.Min; var hi = bb.Max;
                 int before = hitItems.Count;
                 foreach (var pipe in pipes)
                 {
@@ -267,8 +267,8 @@ public static partial class QaqcChecks
                     // 7.4 ft pipe is sampled at 8 interior points, a 1 ft pipe at 3, and a 50 ft
                     // pipe at 20.
                     int nSamples = Math.Min(20, Math.Max(3, (int)Math.Ceiling(c.Length)));
-                    bool committed = false;
-                    for (int i = 1; i <= nSamples && !committed; i++)
+                    bool inRoom = false;
+                    for (int i = 1; i <= nSamples && !inRoom; i++)
                     {
                         // Normalized parameters i/(n+1) skip both endpoints, so a pipe that only
                         // ends at a room boundary is not flagged by its end point.
@@ -276,13 +276,13 @@ public static partial class QaqcChecks
                         var lp = inv.OfPoint(pt);
                         // This cheap box test skips the costlier IsPointInRoom call for points
                         // clearly outside the room.
-                        if (lp.X < mm.X || lp.X > xm.X || lp.Y < mm.Y
-                            || lp.Y > xm.Y || lp.Z < mm.Z || lp.Z > xm.Z) continue;
+                        if (lp.X < lo.X || lp.X > hi.X || lp.Y < lo.Y
+                            || lp.Y > hi.Y || lp.Z < lo.Z || lp.Z > hi.Z) continue;
                         // A throwing IsPointInRoom is treated as not-in-room for that sample.
-                        try { committed = room.IsPointInRoom(lp);
+                        try { inRoom = room.IsPointInRoom(lp);
                         } catch { }
                     }
-                    if (!committed) continue;
+                    if (!inRoom) continue;
                     pipeIds.Add(ElementIdCompat.IdValue(pipe.Id));
                     hitItems.Add(pipe);
                     if (hitItems.Count >= 300) break;

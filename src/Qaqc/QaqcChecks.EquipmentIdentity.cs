@@ -25,12 +25,12 @@ namespace SelleLix.RevitPlugin.Qaqc
             var n = 0;
 
             // -------------------- cooling tower family/type vs M-400 number --------------------
-            var ct = new global::Autodesk.Revit.DB.FilteredElementCollector(doc)
+            var mechEquip = new global::Autodesk.Revit.DB.FilteredElementCollector(doc)
                 .OfCategory(global::Autodesk.Revit.DB.BuiltInCategory.OST_MechanicalEquipment)
                 .WhereElementIsNotElementType().ToList();
             // Only mechanical equipment whose family/type name matches the cooling-tower pattern
             // is compared; elements with no name are tested as an empty string.
-            var ctPlant = ct.Where(e => RxCoolingTower.IsMatch(FamilyAndTypeName(e) ?? "")).ToList();
+            var ctPlant = mechEquip.Where(e => RxCoolingTower.IsMatch(FamilyAndTypeName(e) ?? "")).ToList();
             // This counter feeds the summary only; each mismatch also gets its own issue below.
             int mismatch = 0;
             foreach (var e in ctPlant)
@@ -109,30 +109,30 @@ namespace SelleLix.RevitPlugin.Qaqc
                 // This list holds the 1510-series pumps that lack "4AD" in their name, not the
                 // ones that have it; only the first such name is quoted, and up to four are kept
                 // as references.
-                var frame4ad = p1510.Where(p => !Regex.IsMatch(FamilyAndTypeName(p) ?? "", "4AD", RegexOptions.IgnoreCase)).ToList();
-                if (frame4ad.Count > 0)
+                var wrongFrame1510 = p1510.Where(p => !Regex.IsMatch(FamilyAndTypeName(p) ?? "", "4AD", RegexOptions.IgnoreCase)).ToList();
+                if (wrongFrame1510.Count > 0)
                 {
-                    var frameName = FamilyAndTypeName(frame4ad[0]) ?? "?";
+                    var frameName = FamilyAndTypeName(wrongFrame1510[0]) ?? "?";
                     pIssues.Add("POW-1/2 modeled as \"" + frameName + "\" instead of the scheduled E-1510-4AD frame");
-                    pOff.AddRange(frame4ad.Take(4));
+                    pOff.AddRange(wrongFrame1510.Take(4));
                 }
             }
-            var eighty = pumps.Where(p => Regex.IsMatch(FamilyAndTypeName(p) ?? "", "e-?80\\b", RegexOptions.IgnoreCase)).ToList();
-            if (eighty.Count > 0)
+            var e80Pumps = pumps.Where(p => Regex.IsMatch(FamilyAndTypeName(p) ?? "", "e-?80\\b", RegexOptions.IgnoreCase)).ToList();
+            if (e80Pumps.Count > 0)
             {
                 pLine.Add("e-80 series present (HWP service)");
                 // The "13" match accepts 4 x 4 x 13.5 in any spacing, e.g. "4x4x13.5" or "4 X 4 X
                 // 13".
-                var dima = eighty.Where(p => !Regex.IsMatch(FamilyAndTypeName(p) ?? "", "4\\s*x\\s*4\\s*x\\s*13", RegexOptions.IgnoreCase)).ToList();
-                if (dima.Count > 0)
+                var wrongSizeE80 = e80Pumps.Where(p => !Regex.IsMatch(FamilyAndTypeName(p) ?? "", "4\\s*x\\s*4\\s*x\\s*13", RegexOptions.IgnoreCase)).ToList();
+                if (wrongSizeE80.Count > 0)
                 {
-                    var name = FamilyAndTypeName(dima[0]) ?? "?";
+                    var name = FamilyAndTypeName(wrongSizeE80[0]) ?? "?";
                     pIssues.Add("HWP modeled as \"" + name + "\" instead of the scheduled E-80-4x4x13.5");
-                    pOff.AddRange(dima.Take(4));
+                    pOff.AddRange(wrongSizeE80.Take(4));
                 }
                 // Two HWP units are scheduled, so a single e-80 match is reported as a shortfall
                 // in addition to any frame mismatch.
-                if (eighty.Count < 2) pIssues.Add("only " + eighty.Count + " of 2 scheduled HWP units modeled");
+                if (e80Pumps.Count < 2) pIssues.Add("only " + e80Pumps.Count + " of 2 scheduled HWP units modeled");
             }
             // A missing CWP-1 or RP-1 is reported even when no pumps matched at all, so an empty
             // model still raises the pump issue.
@@ -220,7 +220,7 @@ namespace SelleLix.RevitPlugin.Qaqc
                 pl.All.Add((lvl.Name ?? "?", lvl.Elevation));
             // Levels are sorted by elevation so that Find returns the lowest matching level when
             // several names match.
-            pl.All = pl.All.OrderBy(x => x.Item2).ToList();
+            pl.All = pl.All.OrderBy(x => x.z).ToList();
 
             double? Find(params string[] contains)
             {
@@ -297,12 +297,12 @@ namespace SelleLix.RevitPlugin.Qaqc
         // level at its Z elevation.
         private static string LevelNameOf(Element e, PlumbLevels lv)
         {
-            var l = e.LevelId;
+            var levelId = e.LevelId;
             // A host-level id is preferred; elements without one, such as pipes that carry a
             // Reference Level parameter, fall through to that parameter and then to elevation.
-            if (l != null && l != ElementId.InvalidElementId)
+            if (levelId != null && levelId != ElementId.InvalidElementId)
             {
-                var lvl = e.Document.GetElement(l) as Level;
+                var lvl = e.Document.GetElement(levelId) as Level;
                 if (lvl != null) return lvl.Name;
             }
             var rl = e.LookupParameter("Reference Level");

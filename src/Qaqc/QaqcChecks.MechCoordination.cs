@@ -30,7 +30,7 @@ public static partial class QaqcChecks
         double minHorizFt = PMm(600);
 
         // CD segments: near-horizontal, longer than ~600 mm, below 1% slope, grouped by component; plus each component's CD endpoints.
-        var segsBySys = new Dictionary<int, List<Element>>();
+        var segsByComp = new Dictionary<int, List<Element>>();
         var compCdEnds = new Dictionary<int, List<XYZ>>();
         foreach (var n in mg.Data.Nodes)
         {
@@ -51,7 +51,7 @@ public static partial class QaqcChecks
             // / horiz when horiz is zero; dist <= 600 mm skips short fittings; the last keeps only
             // runs under 1% slope. Example: 3 m run dropping 15 mm is 0.5%, flagged.
             if (dz >= horiz || dist <= minHorizFt || dz / horiz + 1e-6 >= 0.01) continue;
-            if (!segsBySys.TryGetValue(cid, out var lst)) segsBySys[cid] = lst = new List<Element>();
+            if (!segsByComp.TryGetValue(cid, out var lst)) segsByComp[cid] = lst = new List<Element>();
             lst.Add(el);
         }
 
@@ -77,7 +77,7 @@ public static partial class QaqcChecks
                     bool deadEnd = !(drainPts.Count > 0 && ends.Any(ep => drainPts.Any(dp => dp.DistanceTo(ep) <= PIn(36))));
                     if (deadEnd) reasons.Add("CD network dead-ends (no drain/receptor found)");
                 }
-                if (comp >= 0 && segsBySys.TryGetValue(comp, out var flat) && flat.Count > 0)
+                if (comp >= 0 && segsByComp.TryGetValue(comp, out var flat) && flat.Count > 0)
                 { reasons.Add($"{flat.Count} CD segment(s) below {0.01 * 100:F0}% slope"); foreach (var el in flat.Take(10)) marks.Add((el, $"CD pipe {ElementIdCompat.IdValue(el.Id)}")); }
             }
             if (reasons.Count > 0) { bad++; res.Issues.Add(Fnd("RVT-ME-05", ref seq, "high",

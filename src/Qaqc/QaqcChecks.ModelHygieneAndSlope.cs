@@ -125,8 +125,8 @@ public static partial class QaqcChecks
                               $"Recommend purging CAD that shouldn't ship with the next issue." };
             // Takes one representative instance per CAD type, capped at 10. Types are ordered by
             // instance count, so the most common ones are picked first.
-            foreach (var g in cadGroups.SelectMany(gp => gp.Take(1)).Take(10))
-                issue.Elements.Add(Ref(g, $"CAD {ElementIdCompat.IdValue(g.Id)}"));
+            foreach (var cad in cadGroups.SelectMany(gp => gp.Take(1)).Take(10))
+                issue.Elements.Add(Ref(cad, $"CAD {ElementIdCompat.IdValue(cad.Id)}"));
             r.Issues.Add(issue);
         }
 
@@ -205,7 +205,7 @@ public static partial class QaqcChecks
 
         double minSpanFt = PMm(600);
         // outliers per system: (element, slope, requiredMin)
-        var worstBySystem = new Dictionary<string, List<(Element e, double slope, double reqMin)>>();
+        var failingBySystem = new Dictionary<string, List<(Element e, double slope, double reqMin)>>();
         int evaluated = 0, skipped = 0;
 
         foreach (var e in pipes)
@@ -226,9 +226,9 @@ public static partial class QaqcChecks
             evaluated++;
             // Slope is a unitless rise over run. With horiz = 10 ft and dz = 0.1 ft, slope = 0.01.
             double slope = dz / horiz;    // proxy ratio
-            // Pipes whose diameter is at least SlopeBig need 0.01. Smaller pipes use
+            // Pipes whose diameter is at least SlopeBigDia need 0.01. Smaller pipes use
             // SlopeMinSmall.
-            double reqMin = PipeDia(e) >= SlopeBig ? 0.01 : SlopeMinSmall;
+            double reqMin = PipeDia(e) >= SlopeBigDia ? 0.01 : SlopeMinSmall;
             // The 1e-6 tolerance lets a segment sitting exactly at the minimum pass despite
             // floating-point error. For example, a slope of 0.0099995 against 0.01 is accepted.
             if (slope + 1e-6 >= reqMin) continue;
@@ -238,13 +238,13 @@ public static partial class QaqcChecks
             string sys = (e as MEPCurve)?.MEPSystem?.Name ?? "(no system)";
             // Creates the bucket on the first failure for that system name. Systems without
             // failures never appear in the dictionary.
-            if (!worstBySystem.TryGetValue(sys, out var bucket)) worstBySystem[sys] = bucket = new();
+            if (!failingBySystem.TryGetValue(sys, out var bucket)) failingBySystem[sys] = bucket = new();
             bucket.Add((e, slope, reqMin));
         }
 
         // Systems with the most failing segments come first, so they also receive the lowest issue
         // numbers.
-        foreach (var kv in worstBySystem.OrderByDescending(k => k.Value.Count))
+        foreach (var kv in failingBySystem.OrderByDescending(k => k.Value.Count))
         {
             var sysOutliers = kv.Value;
             // The worst slope is the smallest ratio among the system's failing segments.
@@ -258,15 +258,15 @@ public static partial class QaqcChecks
                 $"(worst {worst * 100:F2}%, required ≥ {sysReqMin * 100:F0}%). " +
                 $"Classified below-minimum (direction unverified — " +
                 $"connector/slope/topology did not resolve flow direction; NOT treated as backfall).",
-                sysOutliers.Select(x => x.Item1).ToList()));
+                sysOutliers.Select(x => x.e).ToList()));
         }
 
         sw.Stop();
         r.ElapsedMs = sw.ElapsedMilliseconds;
         // The verdict is based on the number of failing systems. The "across … system(s)" and
         // "below minimum" figures both use that same count.
-        r.Summary = $"{Verdict(worstBySystem.Count, 0, true)} — evaluated {evaluated} near-horizontal gravity segments (>600 mm, <45°) " +
-                    $"across {worstBySystem.Count} system(s) with failures; {worstBySystem.Count} system(s) below minimum slope; " +
+        r.Summary = $"{Verdict(failingBySystem.Count, 0, true)} — evaluated {evaluated} near-horizontal gravity segments (>600 mm, <45°) " +
+                    $"across {failingBySystem.Count} system(s) with failures; {failingBySystem.Count} system(s) below minimum slope; " +
                     $"excluded {skipped} vertical/short (<600 mm) segment(s). Direction unverified where flow couldn't be resolved (never reported as backfall).";
         return r;
     }

@@ -165,7 +165,7 @@ namespace SelleLix.RevitPlugin.Qaqc
             var needing = gravityPipes.Where(p => HasHoriz(p) && HorizLen(p) >= CleanoutSpanFor(p)).ToList();
 
             // This branch fires on element count alone. Cleanouts that exist but have no location
-            // point avoid it, yet they are dropped from cOut later, so every needing run can still
+            // point avoid it, yet they are dropped from cleanoutPts later, so every needing run can still
             // be reported missing.
             if (cleanouts.Count == 0)
             {
@@ -181,7 +181,7 @@ namespace SelleLix.RevitPlugin.Qaqc
                 return result;
             }
 
-            var cOut = cleanouts.Select(c => ElemXyz(c)).Where(p => p != null).ToList();
+            var cleanoutPts = cleanouts.Select(c => ElemXyz(c)).Where(p => p != null).ToList();
             var missing = new List<Element>();
             foreach (var p in needing)
             {
@@ -193,7 +193,7 @@ namespace SelleLix.RevitPlugin.Qaqc
                 // A run with no location point counts as missing. Otherwise a cleanout anywhere
                 // within that pipe's own spacing interval satisfies it, measured straight-line and
                 // possibly on another run or level.
-                if (mid == null || !cOut.Any(cp => cp.DistanceTo(mid) <= CleanoutSpanFor(p))) missing.Add(p);
+                if (mid == null || !cleanoutPts.Any(cp => cp.DistanceTo(mid) <= CleanoutSpanFor(p))) missing.Add(p);
             }
             if (missing.Count > 0)
                 result.Issues.Add(Grouped("RVT-PL-09", ref counter, "medium",

@@ -21,13 +21,13 @@ namespace SelleLix.RevitPlugin.Qaqc
             int seq = 0;
 
             // ---------- 2. Host-model sleeve inventory ----------------------------
-            var linkCatFilter = new ElementMulticategoryFilter(new List<BuiltInCategory>
+            var sleeveCatFilter = new ElementMulticategoryFilter(new List<BuiltInCategory>
             {
                 BuiltInCategory.OST_PipeAccessory, BuiltInCategory.OST_PipeFitting, BuiltInCategory.OST_GenericModel
             });
-            var hostAll = new FilteredElementCollector(doc).WherePasses(linkCatFilter).WhereElementIsNotElementType();
-            var sleeveHost = hostAll.Where(e => RxSleeve2.IsMatch(FamilyAndTypeName(e) ?? ""))
-                                    .Select(e => (e: e, pt: ElemXyz(e), wt: RxWatertight2.IsMatch(FamilyAndTypeName(e) ?? "")))
+            var hostAll = new FilteredElementCollector(doc).WherePasses(sleeveCatFilter).WhereElementIsNotElementType();
+            var sleeveHost = hostAll.Where(e => RxSleeve.IsMatch(FamilyAndTypeName(e) ?? ""))
+                                    .Select(e => (e: e, pt: ElemXyz(e), wt: RxWatertight.IsMatch(FamilyAndTypeName(e) ?? "")))
                                     .Where(x => x.pt != null).ToList();
 
             // ---------- 3. Host-model below-grade pipes ---------------------------
@@ -237,7 +237,7 @@ namespace SelleLix.RevitPlugin.Qaqc
         /// geometry often contains. Nested instances are expanded through GetInstanceGeometry, so
         /// the collected solids share the coordinates of the top-level element.
         /// </summary>
-        static void CollectSolids(GeometryElement g, ref fq a)
+        static void CollectSolids(GeometryElement g, ref SolidAccumulator a)
         {
             foreach (GeometryObject o in g)
                 if (o is Solid s && s.Volume > 1e-6) a.solids.Add(s);
@@ -324,8 +324,8 @@ namespace SelleLix.RevitPlugin.Qaqc
         static readonly Regex RxExpTank = new Regex(@"expansion\s*tank|\bwx-?451|amtrol", RegexOptions.IgnoreCase);
         static readonly Regex RxCleanout = new Regex(@"clean\s*out|\bc\.?o\.?\b|co\s*plug", RegexOptions.IgnoreCase);
         static readonly Regex RxPrv = new Regex(@"pressure\s*regulat|\bprv\b", RegexOptions.IgnoreCase);
-        static readonly Regex RxSleeve2 = new Regex(@"sleeve|link\s*seal|wall\s*pipe", RegexOptions.IgnoreCase);
-        static readonly Regex RxWatertight2 = new Regex(@"water\s*tight|watertight|link\s*seal", RegexOptions.IgnoreCase);
+        static readonly Regex RxSleeve = new Regex(@"sleeve|link\s*seal|wall\s*pipe", RegexOptions.IgnoreCase);
+        static readonly Regex RxWatertight = new Regex(@"water\s*tight|watertight|link\s*seal", RegexOptions.IgnoreCase);
         static readonly Regex RxSump = new Regex(@"sump|ejector|sewage|stancor", RegexOptions.IgnoreCase);
         static readonly Regex RxGateValve = new Regex(@"gate\s*valve|\bgate\b|isolation|ball\s*valve", RegexOptions.IgnoreCase);
         static readonly Regex RxCheckValve = new Regex(@"check\s*valve|swing[_\s]*check|\bcheck\b", RegexOptions.IgnoreCase);

@@ -66,7 +66,7 @@ namespace SelleLix.RevitPlugin.Qaqc
 
             int crossings = 0, scanned = 0;
             // rated/shaft wall id → (linked doc title, wall kind, unprotected duct crossings)
-            var grp = new Dictionary<long, (string doc, string rated, List<Element> unprot)>();
+            var grp = new Dictionary<long, (string doc, string kind, List<Element> unprot)>();
             int unratedCross = 0; var dataNotes = new List<Element>();
 
             foreach (var li in new FilteredElementCollector(doc).OfClass(typeof(RevitLinkInstance)).Cast<RevitLinkInstance>())
@@ -87,12 +87,12 @@ namespace SelleLix.RevitPlugin.Qaqc
                     if (sw.ElapsedMilliseconds > 150000) break;
                     var wt = ld.GetElement(w.GetTypeId()) as WallType;
                     string wtxt = ((wt?.Name ?? "") + " " + (w.Name ?? "")).ToLowerInvariant();
-                    var p1 = wt?.get_Parameter(BuiltInParameter.FIRE_RATING)?.AsString() ?? w.get_Parameter(BuiltInParameter.FIRE_RATING)?.AsString();
-                    bool hasRating = !string.IsNullOrWhiteSpace(p1);
+                    var fireRating = wt?.get_Parameter(BuiltInParameter.FIRE_RATING)?.AsString() ?? w.get_Parameter(BuiltInParameter.FIRE_RATING)?.AsString();
+                    bool hasRating = !string.IsNullOrWhiteSpace(fireRating);
                     // Any digit from 1 to 9 counts as rated, so a rating such as "0" or "0 hr"
                     // stays unrated while "1 hr" or "90 min" is rated. Text with no such digit
                     // gives hasRating true but rated false.
-                    bool rated = hasRating && p1.Any(ch => ch >= '1' && ch <= '9');
+                    bool rated = hasRating && fireRating.Any(ch => ch >= '1' && ch <= '9');
                     bool shaft = wtxt.Contains("shaft");
                     // A wall is skipped only when its rating is populated, holds no 1–9 digit and
                     // it is not a shaft. Walls with a blank rating fall through so that their
@@ -108,7 +108,7 @@ namespace SelleLix.RevitPlugin.Qaqc
                         // The duct curve is transformed again here because the grid holds only
                         // indices. The intersection test needs the curve in the link's frame, the
                         // same frame as the wall solids.
-                        var d = ducts[di]; Curve host; try { host = ductCurves[di].CreateTransformed(inv); } catch { continue; }
+                        var d = ducts[di]; Curve linkCurve; try { linkCurve = ductCurves[di].CreateTransformed(inv); } catch { continue; }
                         // Wall solids are built lazily, on the first candidate duct only, so walls
                         // with no nearby ducts never pay for geometry. A wall with no solids ends
                         // the candidate loop at once.
@@ -116,7 +116,7 @@ namespace SelleLix.RevitPlugin.Qaqc
                         XYZ hit = null;
                         foreach (var s in wallSolid)
                         {
-                            SolidCurveIntersection sci; try { sci = s.IntersectWithCurve(host, new SolidCurveIntersectionOptions()); } catch { continue; }
+                            SolidCurveIntersection sci; try { sci = s.IntersectWithCurve(linkCurve, new SolidCurveIntersectionOptions()); } catch { continue; }
                             // The midpoint of the first intersected segment is taken back to host
                             // coordinates with the forward transform, because damper points are in
                             // the host frame.
@@ -153,8 +153,8 @@ namespace SelleLix.RevitPlugin.Qaqc
             {
                 totalUnprot += gkp.Value.unprot.Count;
                 res.Issues.Add(Grouped("RVT-ME-03", ref seq, "high",
-                    $"Unprotected duct crossings at {gkp.Value.rated} wall ({gkp.Value.unprot.Count})",
-                    gkp.Value.doc, $"{gkp.Value.unprot.Count} duct(s) cross a {gkp.Value.rated} linked wall (id {gkp.Key}, \"{gkp.Value.doc}\") with no fire/smoke damper within {600.0:F0} mm — add dampers (checklist §16).", gkp.Value.unprot));
+                    $"Unprotected duct crossings at {gkp.Value.kind} wall ({gkp.Value.unprot.Count})",
+                    gkp.Value.doc, $"{gkp.Value.unprot.Count} duct(s) cross a {gkp.Value.kind} linked wall (id {gkp.Key}, \"{gkp.Value.doc}\") with no fire/smoke damper within {600.0:F0} mm — add dampers (checklist §16).", gkp.Value.unprot));
             }
             if (unratedCross > 0) res.Issues.Add(Grouped("RVT-ME-03", ref seq, "medium", $"Duct crossings of walls with no rating data ({unratedCross}) — data gap",
                 "Model-wide", "These crossings are through linked walls with an unpopulated fire-rating parameter (and not named shafts). This is an architectural-link data gap, NOT a violation — confirm ratings, then re-run.", dataNotes));
@@ -197,7 +197,7 @@ namespace SelleLix.RevitPlugin.Qaqc
 
             var sw = Stopwatch.StartNew();
             var res = new QaqcRunResult { CheckId = "RVT-ME-04" };
-            var L = ResolveLevels(doc);
+            var levels = ResolveLevels(doc);
             int seq = 0;
 
             var allMep = new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_MechanicalEquipment).WhereElementIsNotElementType().ToList();
@@ -215,7 +215,7 @@ namespace SelleLix.RevitPlugin.Qaqc
                 // skipped. Only half-connected units are flagged.
                 if (hasS && hasR) continue; if (!hasS && !hasR) continue;
                 wshpShort++; res.Issues.Add(Fnd("RVT-ME-04", ref seq, "high", "WSHP not dual-connected to condenser water", u,
-                    string.Join(",", names.Where(x => x.Length > 0).Distinct()), L,
+                    string.Join(",", names.Where(x => x.Length > 0).Distinct()), levels,
                     $"\"{FamilyAndTypeName(u)}\" has {(hasS ? "CWS but no CWR" : "CWR but no CWS")}.",
                     "Each heat pump must connect to both a condenser-water supply and return.", null));
             }
@@ -229,7 +229,7 @@ namespace SelleLix.RevitPlugin.Qaqc
                 // Unlike heat pumps, a boiler with no HHS or HHR connection is flagged. This loop
                 // also has no elapsed-time cap.
                 if (hasS && hasR) continue; boilerShort++; res.Issues.Add(Fnd("RVT-ME-04", ref seq, "high", "Boiler not dual-connected to hot hydronic", b,
-                    string.Join(",", names.Where(x => x.Length > 0).Distinct()), L,
+                    string.Join(",", names.Where(x => x.Length > 0).Distinct()), levels,
                     $"\"{FamilyAndTypeName(b)}\" has {(hasS ? "HHS but no HHR" : (hasR ? "HHR but no HHS" : "no HHS/HHR"))}.",
                     "Each boiler must connect to both hot-hydronic supply and return.", null));
             }
@@ -242,20 +242,20 @@ namespace SelleLix.RevitPlugin.Qaqc
             var cwrNums = systems.Where(s => StartsWithSys(s.Name, "CWR")).Select(s => SysNumber(s.Name)).Where(x => x >= 0).ToHashSet();
             // Pairing goes by number only. For example, "CWS 2" is matched by any CWR-named system
             // whose first digits are 2.
-            var cwsNumsOrder = cwsNums.Where(x => !cwrNums.Contains(x)).OrderBy(x => x).ToList();
+            var unpairedCwsNums = cwsNums.Where(x => !cwrNums.Contains(x)).OrderBy(x => x).ToList();
             // At most 60 unpaired supplies are listed. The summary still reports the full count.
-            foreach (var num in cwsNumsOrder.Take(60))
+            foreach (var num in unpairedCwsNums.Take(60))
             {
                 // When several CWS systems share the same number, the first one found is the
                 // element attached to the finding.
                 var u = systems.FirstOrDefault(ss => StartsWithSys(ss.Name, "CWS") && SysNumber(ss.Name) == num);
-                res.Issues.Add(Fnd("RVT-ME-04", ref seq, "medium", $"Condenser supply CWS {num} has no matching return", u, u?.Name, L,
+                res.Issues.Add(Fnd("RVT-ME-04", ref seq, "medium", $"Condenser supply CWS {num} has no matching return", u, u?.Name, levels,
                     $"CWS {num} exists but there is no CWR {num}.", "Every condenser-water supply needs a paired return system.", null));
             }
 
             sw.Stop();
             res.ElapsedMs = sw.ElapsedMilliseconds;
-            res.Summary = $"{Verdict(wshpShort + boilerShort, cwsNumsOrder.Count, true)} — {wshp.Count} WSHP unit(s) ({wshpShort} half-connected), {boilers.Count} boiler(s) ({boilerShort} half-connected); CWS systems {cwsNums.Count} vs CWR {cwrNums.Count}, {cwsNumsOrder.Count} supply system(s) without a matching return. Loop-closure tracing through pumps is best-effort.";
+            res.Summary = $"{Verdict(wshpShort + boilerShort, unpairedCwsNums.Count, true)} — {wshp.Count} WSHP unit(s) ({wshpShort} half-connected), {boilers.Count} boiler(s) ({boilerShort} half-connected); CWS systems {cwsNums.Count} vs CWR {cwrNums.Count}, {unpairedCwsNums.Count} supply system(s) without a matching return. Loop-closure tracing through pumps is best-effort.";
             return res;
         }
 
