@@ -303,7 +303,7 @@ namespace SelleLix.RevitPlugin
         public Result OnShutdown(UIControlledApplication app)
         {
             // Sweep temp dirs older than a day so they don't accumulate.
-            SweepStaleSheetExportTempDirs();
+            SweepStaleTempDirs();
             return Result.Succeeded;
         }
 
@@ -351,7 +351,7 @@ namespace SelleLix.RevitPlugin
             }
         }
 
-        private static void SweepStaleSheetExportTempDirs()
+        private static void SweepStaleTempDirs()
         {
             try
             {

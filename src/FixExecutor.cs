@@ -127,7 +127,7 @@ namespace SelleLix.RevitPlugin
             var newState = new Dictionary<string, object> { ["Text"] = newText };
 
             return new FixApplyResult(issueId, FixApplyStatus.Applied,
-                "Text: " + _Trunc(oldText) + " → " + _Trunc(newText),
+                "Text: " + Truncate(oldText) + " → " + Truncate(newText),
                 undoPlan, oldState, newState);
         }
 
@@ -219,7 +219,7 @@ namespace SelleLix.RevitPlugin
             };
 
             return new FixApplyResult(issueId, FixApplyStatus.Applied,
-                $"{plan.ParameterName}: {_Trunc(oldValue)} → {_Trunc(newValue)}",
+                $"{plan.ParameterName}: {Truncate(oldValue)} → {Truncate(newValue)}",
                 undoPlan, oldState, newState);
         }
 
@@ -263,7 +263,7 @@ namespace SelleLix.RevitPlugin
                 ["value"] = newValue,
             };
             return new FixApplyResult(issueId, FixApplyStatus.Applied,
-                "Sheet Name: " + _Trunc(oldValue) + " → " + _Trunc(newValue),
+                "Sheet Name: " + Truncate(oldValue) + " → " + Truncate(newValue),
                 undoPlan, oldState, newState);
         }
 
@@ -304,7 +304,7 @@ namespace SelleLix.RevitPlugin
                 ["value"] = newValue,
             };
             return new FixApplyResult(issueId, FixApplyStatus.Applied,
-                "Sheet Number: " + _Trunc(oldValue) + " → " + _Trunc(newValue),
+                "Sheet Number: " + Truncate(oldValue) + " → " + Truncate(newValue),
                 undoPlan, oldState, newState);
         }
 
@@ -313,7 +313,7 @@ namespace SelleLix.RevitPlugin
         /// Longer strings keep max minus one characters plus an ellipsis: with max 40, a
         /// 50-character value shows 39 characters and "…", all in quotes.
         /// </summary>
-        private static string _Trunc(string s, int max = 40)
+        private static string Truncate(string s, int max = 40)
         {
             if (string.IsNullOrEmpty(s)) return "<empty>";
             return s.Length <= max ? "\"" + s + "\"" : "\"" + s.Substring(0, max - 1) + "…\"";

@@ -443,7 +443,7 @@ namespace SelleLix.RevitPlugin
                     ["sheet_unique_id"] = sheet.UniqueId ?? "",
                     ["placed_views"] = ExtractPlacedViews(sheet),
                     // Sheet dimensions are kept in feet, separately;
-                    // _populateSheetMapping adds the coordinates in feet.
+                    // PopulateSheetMapping adds the coordinates in feet.
                 };
 
                 try
@@ -460,9 +460,9 @@ namespace SelleLix.RevitPlugin
                 catch { }
 
                 // Any exception that escapes during mapping, including from GetAllViewports in
-                // _populateSheetMapping, makes the whole sheet return null. The caller then leaves
+                // PopulateSheetMapping, makes the whole sheet return null. The caller then leaves
                 // that sheet out.
-                return _populateSheetMapping(mapping, sheet);
+                return PopulateSheetMapping(mapping, sheet);
             }
             catch
             {
@@ -481,11 +481,11 @@ namespace SelleLix.RevitPlugin
             {
                 // Each entry holds the view's own name and ids. Views whose viewport or view
                 // cannot be resolved are left out.
-                foreach (ElementId viewportIdE in sheet.GetAllViewports())
+                foreach (ElementId viewportId in sheet.GetAllViewports())
                 {
                     try
                     {
-                        var viewport = _doc.GetElement(viewportIdE) as Viewport;
+                        var viewport = _doc.GetElement(viewportId) as Viewport;
                         if (viewport == null) continue;
 
                         var view = _doc.GetElement(viewport.ViewId) as View;
@@ -532,22 +532,22 @@ namespace SelleLix.RevitPlugin
             return results;
         }
 
-        private Dictionary<string, object> _populateSheetMapping(Dictionary<string, object> mapping, ViewSheet sheet)
+        private Dictionary<string, object> PopulateSheetMapping(Dictionary<string, object> mapping, ViewSheet sheet)
         {
             // Extract sheet bounding box
             try
             {
                 // Get the sheet's title block or bounding box in paper space
-                var titleBlocks = new FilteredElementCollector(_doc, sheet.Id)
+                var titleBlock = new FilteredElementCollector(_doc, sheet.Id)
                     .OfCategory(BuiltInCategory.OST_TitleBlocks)
                     .WhereElementIsNotElementType()
                     .FirstElement();
 
-                if (titleBlocks != null)
+                if (titleBlock != null)
                 {
                     // The bounding box is taken in the sheet's own view, so its corners are in
                     // sheet space.
-                    var bbox = titleBlocks.get_BoundingBox(_doc.GetElement(sheet.Id) as View);
+                    var bbox = titleBlock.get_BoundingBox(_doc.GetElement(sheet.Id) as View);
                     if (bbox != null)
                     {
                         mapping["title_block_min"] = new Dictionary<string, double>
@@ -563,7 +563,7 @@ namespace SelleLix.RevitPlugin
                     }
 
                     // Get title block absolute position
-                    if (titleBlocks is FamilyInstance fi)
+                    if (titleBlock is FamilyInstance fi)
                     {
                         var location = fi.Location as LocationPoint;
                         if (location != null)

@@ -330,8 +330,8 @@ namespace SelleLix.RevitPlugin.Navigation
                 _pendingLinkedZoom = null;
                 try
                 {
-                    if (sender is not UIApplication uiApp2) return;
-                    var uidoc = uiApp2.ActiveUIDocument;
+                    if (sender is not UIApplication uiApp) return;
+                    var uidoc = uiApp.ActiveUIDocument;
                     if (uidoc is null) return;
 
                     ElementId activeViewId = ElementId.InvalidElementId;

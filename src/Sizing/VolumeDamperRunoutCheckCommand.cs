@@ -22,7 +22,7 @@ namespace SelleLix.RevitPlugin.Sizing
         /// Limits on the size of the per-system log tables: sample ids shown per system and systems
         /// listed.
         /// </summary>
-        private const int MaxPerSystemSampleRows = 6;
+        private const int MaxSampleIdsPerSystem = 6;
         private const int MaxSystemsInDetailReport = 30;
 
         public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
@@ -115,9 +115,9 @@ namespace SelleLix.RevitPlugin.Sizing
             var shown = r.Systems.Where(s => s.Missing.Count > 0).Take(MaxSystemsInDetailReport).ToList();
             foreach (var s in shown)
             {
-                string sample = string.Join(", ", s.Missing.Take(MaxPerSystemSampleRows).Select(t => "id=" + t.Id));
+                string sample = string.Join(", ", s.Missing.Take(MaxSampleIdsPerSystem).Select(t => "id=" + t.Id));
                 // For example, 9 missing gives 6 ids followed by ", …+3 more".
-                if (s.Missing.Count > MaxPerSystemSampleRows) sample += $", …+{s.Missing.Count - MaxPerSystemSampleRows} more";
+                if (s.Missing.Count > MaxSampleIdsPerSystem) sample += $", …+{s.Missing.Count - MaxSampleIdsPerSystem} more";
 
                 PluginLog.Info("VD-Check", $"{Truncate(s.SystemName, 22),-22} {s.Missing.Count,7} {s.Covered.Count,7} {s.TotalTerminals,5}   {sample}");
             }
@@ -140,8 +140,8 @@ namespace SelleLix.RevitPlugin.Sizing
             // covers them all.
             foreach (var s in withCovered.Take(10))
             {
-                string sample = string.Join(", ", s.Covered.Take(MaxPerSystemSampleRows).Select(t => "id=" + t.Id));
-                if (s.Covered.Count > MaxPerSystemSampleRows) sample += $", …+{s.Covered.Count - MaxPerSystemSampleRows} more";
+                string sample = string.Join(", ", s.Covered.Take(MaxSampleIdsPerSystem).Select(t => "id=" + t.Id));
+                if (s.Covered.Count > MaxSampleIdsPerSystem) sample += $", …+{s.Covered.Count - MaxSampleIdsPerSystem} more";
 
                 PluginLog.Info("VD-Check", $"  {Truncate(s.SystemName, 22),-22} covered={s.Covered.Count,-4}  {sample}");
             }
