@@ -18,15 +18,15 @@ namespace SelleLix.RevitPlugin.Qaqc
         // RVT-ME-14: modeled equipment identity (cooling tower, boilers, pumps)
         // vs the M-400 equipment schedules.
         // ---------------------------------------------------------------
-        public static QaqcRunResult RunEquipmentIdentityCheck(global::Autodesk.Revit.DB.Document doc)
+        public static QaqcRunResult RunEquipmentIdentityCheck(Document doc)
         {
             var sw = Stopwatch.StartNew();
             var result = new QaqcRunResult { CheckId = "RVT-ME-14" };
             var n = 0;
 
             // -------------------- cooling tower family/type vs M-400 number --------------------
-            var mechEquip = new global::Autodesk.Revit.DB.FilteredElementCollector(doc)
-                .OfCategory(global::Autodesk.Revit.DB.BuiltInCategory.OST_MechanicalEquipment)
+            var mechEquip = new FilteredElementCollector(doc)
+                .OfCategory(BuiltInCategory.OST_MechanicalEquipment)
                 .WhereElementIsNotElementType().ToList();
             // Only mechanical equipment whose family/type name matches the cooling-tower pattern
             // is compared; elements with no name are tested as an empty string.
@@ -53,8 +53,8 @@ namespace SelleLix.RevitPlugin.Qaqc
             }
 
             // -------------------- boilers vs the M-400 schedule (BMK-2000, 1,740–1,920 MBH each) — same output-vs-schedule comparison against the modeled family/type and marks --------------------
-            var boilers = new global::Autodesk.Revit.DB.FilteredElementCollector(doc)
-                .OfCategory(global::Autodesk.Revit.DB.BuiltInCategory.OST_MechanicalEquipment)
+            var boilers = new FilteredElementCollector(doc)
+                .OfCategory(BuiltInCategory.OST_MechanicalEquipment)
                 .WhereElementIsNotElementType().ToList()
                 .Where(e => RxBoiler.IsMatch(FamilyAndTypeName(e) ?? "")).ToList();
             // A boiler counts as off-schedule when either its family/type lacks an AERCO/BMK name
@@ -95,13 +95,13 @@ namespace SelleLix.RevitPlugin.Qaqc
             //   POW-1/2 E-1510 series, 4AD frame
             //   HWP-1/2 E-80 series, 4 x 4 x 13.5 (two units)
             //   RP-1    ECOCIRC 20-18; CWP-1 ESV-15V2
-            var pumps = new global::Autodesk.Revit.DB.FilteredElementCollector(doc)
-                .OfCategory(global::Autodesk.Revit.DB.BuiltInCategory.OST_MechanicalEquipment)
+            var pumps = new FilteredElementCollector(doc)
+                .OfCategory(BuiltInCategory.OST_MechanicalEquipment)
                 .WhereElementIsNotElementType().ToList()
                 .Where(e => Regex.IsMatch(FamilyAndTypeName(e) ?? "", "pump|1510|e-80|ecocirc|\\besv\\b|\\b5gb\\b", RegexOptions.IgnoreCase)).ToList();
             var pLine = new List<string>();   // matched facts
             var pIssues = new List<string>(); // deviations
-            var pOff = new List<global::Autodesk.Revit.DB.Element>();
+            var pOff = new List<Element>();
             var p1510 = pumps.Where(p => Regex.IsMatch(FamilyAndTypeName(p) ?? "", "1510", RegexOptions.IgnoreCase)).ToList();
             if (p1510.Count > 0)
             {

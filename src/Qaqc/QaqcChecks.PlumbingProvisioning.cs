@@ -30,7 +30,7 @@ namespace SelleLix.RevitPlugin.Qaqc
             // A balancing valve is "on this HWR network" if an element connected to it shares a
             // component with an HWR pipe.
             var allValves = new FilteredElementCollector(doc)
-                .WherePasses(new ElementMulticategoryFilter(new System.Collections.Generic.List<BuiltInCategory>
+                .WherePasses(new ElementMulticategoryFilter(new List<BuiltInCategory>
                 {
                     BuiltInCategory.OST_PipeFitting, BuiltInCategory.OST_PipeAccessory
                 }))
@@ -139,7 +139,7 @@ namespace SelleLix.RevitPlugin.Qaqc
             int counter = 0;
 
             var cleanouts = new FilteredElementCollector(doc)
-                .WherePasses(new ElementMulticategoryFilter(new System.Collections.Generic.List<BuiltInCategory>
+                .WherePasses(new ElementMulticategoryFilter(new List<BuiltInCategory>
                 {
                     BuiltInCategory.OST_PipeFitting, BuiltInCategory.OST_PipeAccessory
                 }))
@@ -259,8 +259,8 @@ namespace SelleLix.RevitPlugin.Qaqc
             var checkValvePts = ValvePoints(doc, RxCheckValve);
 
             // real sewage ejectors, excluding placeholders/dummies
-            var rxEjector = new System.Text.RegularExpressions.Regex("ejector|sewage",
-                System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            var rxEjector = new Regex("ejector|sewage",
+                RegexOptions.IgnoreCase);
             // Ejector presence is judged separately from the pump list. Any mechanical-equipment
             // name with "ejector" or "sewage" counts, unless it also matches the dummy or
             // placeholder patterns.
@@ -332,10 +332,10 @@ namespace SelleLix.RevitPlugin.Qaqc
         }
 
         // placement points for components of one valve family
-        private static List<XYZ> ValvePoints(Document doc, System.Text.RegularExpressions.Regex rx)
+        private static List<XYZ> ValvePoints(Document doc, Regex rx)
         {
             var all = new FilteredElementCollector(doc)
-                .WherePasses(new ElementMulticategoryFilter(new System.Collections.Generic.List<BuiltInCategory>
+                .WherePasses(new ElementMulticategoryFilter(new List<BuiltInCategory>
                 {
                     BuiltInCategory.OST_PipeFitting, BuiltInCategory.OST_PipeAccessory
                 }))

@@ -179,7 +179,7 @@ namespace SelleLix.RevitPlugin.Qaqc
             var result = new QaqcRunResult { CheckId = "RVT-PL-12" };
             var lv = ResolveLevels(doc);
             int seq = 0;
-            var thick = new System.Collections.Generic.Dictionary<long, double>();
+            var thick = new Dictionary<long, double>();
             foreach (PipeInsulation ins in new FilteredElementCollector(doc).OfClass(typeof(PipeInsulation)).Cast<PipeInsulation>())
             {
                 long hid = ElementIdCompat.IdValue(ins.HostElementId);
@@ -277,25 +277,25 @@ namespace SelleLix.RevitPlugin.Qaqc
         class MechGraph
         {
             public MepNetworkData Data;
-            public System.Collections.Generic.Dictionary<long, MepNode> Node = new System.Collections.Generic.Dictionary<long, MepNode>();
-            public System.Collections.Generic.Dictionary<long, Element> Elem = new System.Collections.Generic.Dictionary<long, Element>();
-            public System.Collections.Generic.Dictionary<long, System.Collections.Generic.List<long>> Adj = new System.Collections.Generic.Dictionary<long, System.Collections.Generic.List<long>>();
+            public Dictionary<long, MepNode> Node = new Dictionary<long, MepNode>();
+            public Dictionary<long, Element> Elem = new Dictionary<long, Element>();
+            public Dictionary<long, List<long>> Adj = new Dictionary<long, List<long>>();
             public IEnumerable<MepNode> Ducts { get { return Data.Nodes.Where(n => n.Kind == "duct" || n.Kind == "flex-duct"); } }
             /// <summary>
             /// An unknown id gets a fresh empty list. That list is not stored, so adding to it does
             /// not create an adjacency entry.
             /// </summary>
-            public System.Collections.Generic.List<long> Neighbors(long id) { System.Collections.Generic.List<long> l; return Adj.TryGetValue(id, out l) ? l : new System.Collections.Generic.List<long>(); }
+            public List<long> Neighbors(long id) { List<long> l; return Adj.TryGetValue(id, out l) ? l : new List<long>(); }
         }
 
         class PlumbGraph
         {
             public MepNetworkData Data;
-            public System.Collections.Generic.Dictionary<long, MepNode> Node = new System.Collections.Generic.Dictionary<long, MepNode>();
-            public System.Collections.Generic.Dictionary<long, Element> Elem = new System.Collections.Generic.Dictionary<long, Element>();
-            public System.Collections.Generic.Dictionary<long, System.Collections.Generic.List<long>> Adj = new System.Collections.Generic.Dictionary<long, System.Collections.Generic.List<long>>();
+            public Dictionary<long, MepNode> Node = new Dictionary<long, MepNode>();
+            public Dictionary<long, Element> Elem = new Dictionary<long, Element>();
+            public Dictionary<long, List<long>> Adj = new Dictionary<long, List<long>>();
             public IEnumerable<MepNode> Pipes { get { return Data.Nodes.Where(n => n.Kind == "pipe" || n.Kind == "flex-pipe"); } }
-            public System.Collections.Generic.List<long> Neighbors(long id) { System.Collections.Generic.List<long> l; return Adj.TryGetValue(id, out l) ? l : new System.Collections.Generic.List<long>(); }
+            public List<long> Neighbors(long id) { List<long> l; return Adj.TryGetValue(id, out l) ? l : new List<long>(); }
             /// <summary>
             /// An unknown id returns an empty system name, never null.
             /// </summary>
@@ -333,7 +333,7 @@ namespace SelleLix.RevitPlugin.Qaqc
         static readonly Regex RxDefaultSys = new Regex(@"^(piping\s*system|mechanical\s*system|default)\b", RegexOptions.IgnoreCase);
         static readonly Regex RxNamePattern = new Regex(@"^[A-Za-z]+\s+\d+", RegexOptions.None);
 
-        class PlumbLevels { public double BelowGradeZ, RoofZ, BulkheadRoofZ; public System.Collections.Generic.List<(string n, double z)> All = new System.Collections.Generic.List<(string n, double z)>();
+        class PlumbLevels { public double BelowGradeZ, RoofZ, BulkheadRoofZ; public List<(string n, double z)> All = new List<(string n, double z)>();
             /// <summary>
             /// This picks the highest level at or below z, with a 0.01 ft tolerance. A point below
             /// every level is named after the lowest level. With no levels at all, the raw
