@@ -25,9 +25,9 @@ public static partial class QaqcChecks
 
         const double clearInches = 36;     // NEC 110.26 working space
         const double vbandInches = 72;     // 110.26(E) dedicated space above equipment
-        const double minWidthInches = 30;      // 110.26 min working-space width
+        const double minWidthInches = 30;  // 110.26 min working-space width
         const double zThreshIn = 78;       // working-space height from equipment base
-        const double feederPadMm = 150;        // own-feeder exemption pad
+        const double feederPadMm = 150;    // own-feeder exemption pad
         var rxElec = new System.Text.RegularExpressions.Regex(
             @"panel|switchboard|switch\s*gear|distribution|\bmcc\b|\bmdp\b|transformer|panelboard",
             System.Text.RegularExpressions.RegexOptions.IgnoreCase);
