@@ -135,7 +135,6 @@ public static partial class QaqcChecks
     {
         var w = Stopwatch.StartNew();
         var result = new QaqcRunResult { CheckId = "RVT-ME-02" };
-        ResolveLevels(doc);
         var g = BuildMechGraph(doc);
         int ord = 0;
         if (!g.Ducts.Any()) { w.Stop(); result.ElapsedMs = w.ElapsedMilliseconds; result.Summary = "N/A — no ducts in model."; return result; }

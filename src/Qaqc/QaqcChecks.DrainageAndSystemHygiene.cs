@@ -252,7 +252,6 @@ namespace SelleLix.RevitPlugin.Qaqc
         {
             var sw = System.Diagnostics.Stopwatch.StartNew();
             var result = new QaqcRunResult { CheckId = "RVT-ME-01" };
-            ResolveLevels(doc);
             int idx = 0;
             var meSystems = new FilteredElementCollector(doc).OfClass(typeof(MechanicalSystem)).Cast<MechanicalSystem>().ToList();
             var empty = new List<Element>(); var defaults = new List<Element>();

@@ -37,7 +37,6 @@ namespace SelleLix.RevitPlugin.Qaqc
         {
             var sw = Stopwatch.StartNew();
             var res = new QaqcRunResult { CheckId = "RVT-ME-03" };
-            ResolveLevels(doc);
             int seq = 0;
 
             // Fire/smoke dampers (host): duct accessories whose family/type name names a
