@@ -47,7 +47,7 @@ namespace SelleLix.RevitPlugin.Tests
         {
             var doc = new Document("Tower");
             doc.Add(new Level { Name = "1ST FLOOR", Elevation = 0 });
-            doc.Warnings.Add(new FailureMessage("Elements overlap."));
+            doc.Warnings.Add(new FailureMessage());
             var ld = LinkWithWall(doc, "2 hr");
             var room = ld.Add(new Room { Area = 100, BoundingBox = new BoundingBoxXYZ(P(-80, 20, 0), P(-70, 30, 10)) });
             room.SetParameter("Name", "ELEC 101");

@@ -361,12 +361,7 @@ namespace Autodesk.Revit.DB
         public IEnumerator GetEnumerator() => _items.GetEnumerator();
     }
 
-    public class FailureMessage
-    {
-        private readonly string _text;
-        public FailureMessage(string text) { _text = text; }
-        public string GetDescriptionText() => _text;
-    }
+    public class FailureMessage { }
 }
 
 namespace Autodesk.Revit.DB.Architecture

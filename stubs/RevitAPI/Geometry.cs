@@ -37,7 +37,6 @@ namespace Autodesk.Revit.DB
         public XYZ BasisX { get; set; } = new XYZ(1, 0, 0);
         public XYZ BasisY { get; set; } = new XYZ(0, 1, 0);
         public XYZ BasisZ { get; set; } = new XYZ(0, 0, 1);
-        public static Transform Identity => new Transform();
         public static Transform CreateTranslation(XYZ v) => new Transform { Origin = v };
 
         private XYZ OfVector(XYZ v) => BasisX * v.X + BasisY * v.Y + BasisZ * v.Z;

@@ -34,7 +34,7 @@ namespace Autodesk.Revit.DB
             foreach (var p in json.EnumerateObject())
             {
                 if (p.Name == "elements") continue;
-                if (p.Name == "warnings") foreach (var w in p.Value.EnumerateArray()) doc.Warnings.Add(new FailureMessage(w.GetString()));
+                if (p.Name == "warnings") foreach (var w in p.Value.EnumerateArray()) doc.Warnings.Add(new FailureMessage());
                 else Set(doc, doc, p.Name, p.Value, later);
             }
             foreach (var e in json.GetProperty("elements").EnumerateArray()) doc.Add(ReadElement(doc, e, later, types));

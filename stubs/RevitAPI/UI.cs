@@ -224,9 +224,7 @@ namespace Autodesk.Revit.UI
         internal DockablePane(string title, DockablePaneProviderData data) { Title = title; Data = data; }
         public string Title { get; }
         internal DockablePaneProviderData Data { get; }
-        private bool _shown;
-        public void Show() => _shown = true;
-        public bool IsShown() => _shown;
+        public void Show() { }
     }
 
     /// <summary>What Revit hands an application at start-up: its ribbon, panes and view events.</summary>
